@@ -8,7 +8,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 namespace MasterNoteDiffSpike;
 
-public record Cell(string Kind, string? Raw);
+public record Cell(string Kind, string? Raw = null);
 public record Row(string Id, Dictionary<string, Cell> Values);
 public record Change(string Action, Row? Before, Row? After, string[]? Columns = null);
 

@@ -46,7 +46,7 @@ public static class Pipeline
     /// Columns missing from a row become null cells, and columns not in cols are dropped, so all
     /// three sides share one column set.
     /// </summary>
-    static Row[] Project(Snapshot s, Column[] cols) => s.Rows.Select(r => new Row(r.Id, cols.ToDictionary(c => c.Id, c => r.Values.TryGetValue(c.Id, out var v) ? v : new Cell("null", null)))).ToArray();
+    internal static Row[] Project(Snapshot s, Column[] cols) => s.Rows.Select(r => new Row(r.Id, cols.ToDictionary(c => c.Id, c => r.Values.TryGetValue(c.Id, out var v) ? v : new Cell("null", null)))).ToArray();
 
     // 双方修正済みスキーマで反対側の列欠落・追加を揃える。
     public static Snapshot Confirm(Snapshot baseline, Snapshot latest, Snapshot mine, string key, string comparedVersion, string currentVersion, Dictionary<string, Column>? columnResolutions = null, Dictionary<string, Row>? rowResolutions = null)

@@ -49,7 +49,7 @@ public static class Schema
         }
         var b = before.ToDictionary(c => c.Id); var latest = after.ToDictionary(c => c.Id);
         foreach (var old in before)
-            if (!latest.TryGetValue(old.Id, out var next)) changes.Add(new("削除", old));
+            if (!latest.TryGetValue(old.Id, out var next)) changes.Add(new("削除", old, null));
             else
             {
                 if (old.Name != next.Name) changes.Add(new("名前変更", old, next));

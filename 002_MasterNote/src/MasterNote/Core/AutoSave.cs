@@ -1,4 +1,3 @@
-using MasterNoteCsvSpike;
 using System.Diagnostics;
 using System.Security;
 namespace MasterNote.Core;

@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using System.Security.Cryptography;
 using MasterNoteDiffSpike;
-using MasterNoteExcelSpike;
 using MasterNoteIntegrationSpike;
 using MasterNoteLicenseProbe;
 using MasterNoteSchemaSpike;
@@ -32,7 +31,7 @@ public sealed partial class Workspace
     private void AllowEdit() { if (!sample) gate.RequireEdit(); }
     public static Workspace OpenSample(string trustedPublicKey)
     {
-        var schema = new Snapshot([new Column("key", "code", "text", 20, DefaultText: "01"), new Column("name", "name", "text", 100, Required: true, DefaultText: "01")], [new("sample-1", new() { ["key"] = new("text", "001"), ["name"] = new("text", "サンプル商品") })]);
+        var schema = new Snapshot([new Column("key", "code", "text", 20, Default: new Cell("text", "01")), new Column("name", "name", "text", 100, Nullable: false, Default: new Cell("text", "01"))], [new("sample-1", new() { ["key"] = new("text", "001"), ["name"] = new("text", "サンプル商品") })]);
         return new(new(1, "built-in-sample", [new("sample", "mn_sample", ["key"], schema, new())], [], [], null, null, null, 10, null, "workspace", null, null, null), trustedPublicKey, true);
     }
     private void CheckReceived()
@@ -104,7 +103,7 @@ public sealed partial class Workspace
             var c = state.Cases.Single(x => x.Id == caseId);
             var comparison = Compare(caseId);
             var html = new StringBuilder("<!doctype html><html lang=\"ja\"><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width\"><title>案件レビュー</title><style>body{font:16px sans-serif;margin:32px;padding:0 20px;color:#182235}table{border-collapse:collapse;width:max-content;min-width:100%;margin:12px 0}td,th{border:1px solid #ccd3df;padding:10px;text-align:left;white-space:pre;min-width:90px}th{background:#edf3f9}pre{white-space:pre;overflow:auto;background:#f0f3f8;padding:16px}.scroll{overflow:auto}.snapshots{display:flex;gap:20px;overflow:auto}.snapshot{flex:1;min-width:320px}h2{margin-top:36px}</style><h1>")
-                .Append(Enc(c.Name)).Append("</h1><p>案件の編集内容を確認する資料です。DBへの反映は行いません。</p><p>SQLの出力先DB：").Append(Enc(db.ToString())).Append("</p>")
+                .Append(HtmlText(c.Name)).Append("</h1><p>案件の編集内容を確認する資料です。DBへの反映は行いません。</p><p>SQLの出力先DB：").Append(HtmlText(db.ToString())).Append("</p>")
                 .Append("<style>body{max-width:1200px;margin:32px auto}.changed{background:#fff0c2}.added{background:#e3f4eb}.removed{background:#fde6e7}.comparison{width:100%;table-layout:fixed}.comparison td{white-space:pre-wrap;overflow-wrap:break-word}.comparison th{white-space:normal}.comparison th:first-child{width:18%}</style><p>色：追加＝緑、変更＝黄色、削除＝赤</p>")
                 .Append("<style>.definitions{table-layout:auto;width:max-content;min-width:100%}.definitions td{white-space:pre}.definitions th:first-child{width:auto}</style>")
                 .Append("<style>summary{cursor:pointer;padding:12px;background:#edf3f9;font-weight:bold}details{margin:10px 0}.record-list td{vertical-align:top}.record-list details{margin:0}.record-list{width:100%;table-layout:auto}.record-list td{white-space:pre-wrap;overflow-wrap:anywhere}.comparison{min-width:0}.record-list .comparison td{white-space:pre-wrap} .initial-records th{position:sticky;top:0}</style>");
@@ -112,18 +111,18 @@ public sealed partial class Workspace
             foreach (var p in c.Parts)
             {
                 var master = state.Masters.Single(m => m.Id == p.MasterId);
-                html.Append("<h2>").Append(Enc(master.Table)).Append("</h2>");
+                html.Append("<h2>").Append(HtmlText(master.Table)).Append("</h2>");
                 if ((c.DeletedMasterIds ?? []).Contains(master.Id)) html.Append("<p>このTBLは削除予定です。</p>");
                 // A table marked for deletion is shown with no draft side.
-                Snapshots(p.Baseline, master.Data, (c.DeletedMasterIds ?? []).Contains(master.Id) ? null : p.Draft, master.Keys, html, ref detailNumber);
-                var comparisonResult = comparison.Masters.Single(m => m.MasterId == master.Id); html.Append("<p>他の案件との変更の重なり：列 ").Append(comparisonResult.Columns.Length).Append("件、レコード ").Append(comparisonResult.Rows.Length).Append("件</p>"); if (comparisonResult.Stop is not null) html.Append("<p>確認が必要です：").Append(Enc(comparisonResult.Stop)).Append("</p>");
+                AppendMasterChanges(p.Baseline, master.Data, (c.DeletedMasterIds ?? []).Contains(master.Id) ? null : p.Draft, master.Keys, html, ref detailNumber);
+                var comparisonResult = comparison.Masters.Single(m => m.MasterId == master.Id); html.Append("<p>他の案件との変更の重なり：列 ").Append(comparisonResult.Columns.Length).Append("件、レコード ").Append(comparisonResult.Rows.Length).Append("件</p>"); if (comparisonResult.Stop is not null) html.Append("<p>確認が必要です：").Append(HtmlText(comparisonResult.Stop)).Append("</p>");
             }
             var addedTables = (c.AddedMasters ?? []).ToArray();
             var imported = c.ImportedBaselines ?? [];
             foreach (var added in addedTables)
             {
-                html.Append("<h2>").Append(Enc(added.Table)).Append("</h2><p>").Append(imported.Any(m => m.Id == added.Id) ? "既存TBLの登録予定" : "新規TBLの作成予定").Append("</p>");
-                Snapshots(null, imported.SingleOrDefault(m => m.Id == added.Id)?.Data, added.Data, added.Keys, html, ref detailNumber);
+                html.Append("<h2>").Append(HtmlText(added.Table)).Append("</h2><p>").Append(imported.Any(m => m.Id == added.Id) ? "既存TBLの登録予定" : "新規TBLの作成予定").Append("</p>");
+                AppendMasterChanges(null, imported.SingleOrDefault(m => m.Id == added.Id)?.Data, added.Data, added.Keys, html, ref detailNumber);
             }
             html.Append("<h2>生成SQL</h2>");
             // Only InvalidDataException is turned into a note in the report. Other exceptions
@@ -137,14 +136,14 @@ public sealed partial class Workspace
                     // searched.
                     var name = state.Masters.Concat(c.AddedMasters ?? []).First(m => m.Id == plan.MasterId).Table;
                     string Show(string sql) => string.IsNullOrWhiteSpace(sql) ? "なし" : sql;
-                    html.Append("<details><summary>").Append(Enc(name)).Append("の生成SQL</summary>")
-                        .Append("<h4>1. データ変更前の列定義変更（DDL）</h4><pre>").Append(Enc(Show(plan.BeforeDdl))).Append("</pre>")
-                        .Append("<h4>2. レコードの追加・変更・削除（DML）</h4><pre>").Append(Enc(Show(plan.Dml))).Append("</pre>")
-                        .Append("<h4>3. データ変更後の列定義変更（DDL）</h4><pre>").Append(Enc(Show(plan.AfterDdl))).Append("</pre></details>");
+                    html.Append("<details><summary>").Append(HtmlText(name)).Append("の生成SQL</summary>")
+                        .Append("<h4>1. データ変更前の列定義変更（DDL）</h4><pre>").Append(HtmlText(Show(plan.BeforeDdl))).Append("</pre>")
+                        .Append("<h4>2. レコードの追加・変更・削除（DML）</h4><pre>").Append(HtmlText(Show(plan.Dml))).Append("</pre>")
+                        .Append("<h4>3. データ変更後の列定義変更（DDL）</h4><pre>").Append(HtmlText(Show(plan.AfterDdl))).Append("</pre></details>");
                 }
                 if (!generatedPlans.Any()) html.Append("<p>生成するSQL：なし</p>");
             }
-            catch (InvalidDataException ex) { html.Append("<p>SQLは生成できません：").Append(Enc(ex.Message)).Append("</p>"); }
+            catch (InvalidDataException ex) { html.Append("<p>SQLは生成できません：").Append(HtmlText(ex.Message)).Append("</p>"); }
             html.Append("</html>");
             // The HTML goes to a uniquely named temporary file opened with CreateNew, and is
             // flushed to disk before the move. The target therefore either appears complete or not

@@ -286,14 +286,11 @@ public sealed partial class Workspace
     {
         lock (this.sync)
         {
-            // The catch puts this back, which also drops the snapshot taken below when the edit
-            // fails.
+            // The catch puts this back when the edit fails.
             var old = this.state;
             try
             {
                 AllowEdit();
-                // データ編集の直前に案件ブランチのスナップショットを取る。これが復旧ポイント
-                this.state = this.state with { Cases = this.state.Cases.Select(c => c.Id == caseId ? c with { Snapshots = [.. c.Snapshots, TakeSnapshot(c)] } : c).ToArray() };
                 Edit(caseId, masterId, value);
                 // A Db missing from storage gets an empty map, so its earlier settings for this
                 // master are cleared.

@@ -4,7 +4,6 @@ using System.Text.Json;
 using Snapshot=MasterNoteIntegrationSpike.Snapshot;
 using JdiffSchema=MasterNoteSchemaSpike;
 using JdiffDiff=MasterNoteDiffSpike;
-using JdiffStrings=MasterNoteStringsSpike;
 
 public sealed partial class Workspace
 {
@@ -23,7 +22,7 @@ public sealed partial class Workspace
             var added=(c.AddedMasters??[]).SingleOrDefault(m=>m.Id==masterId);
             if(added is not null)
             {ValidateData(added,value);CheckGeneratedRows(added,added.Data,value);
-            foreach(var col in added.Data.Columns.Where(c=>c.Generated is not null))
+            foreach(var col in added.Data.Columns.Where(c=>c.Computed))
             {if(!col.SamePhysicalDefinition(value.Columns.SingleOrDefault(d=>d.Id==col.Id)))throw new InvalidDataException("既存計算生成列は閲覧専用です。");
                 foreach(var row in value.Rows)
                 {var src=added.Data.Rows.SingleOrDefault(r=>r.Id==row.Id);
@@ -44,7 +43,7 @@ public sealed partial class Workspace
                 // Generated rows are checked against both the case baseline and the latest
                 // version, so the draft stays consistent with each side of a later merge.
                 CheckGeneratedRows(oldTopMaster,oldTopMaster.Data,value);
-                foreach(var col in oldTopMaster.Data.Columns.Where(c=>c.Generated is not null))
+                foreach(var col in oldTopMaster.Data.Columns.Where(c=>c.Computed))
                 {if(!col.SamePhysicalDefinition(value.Columns.SingleOrDefault(d=>d.Id==col.Id)))throw new InvalidDataException("既存計算生成列の定義は変更できません");
                     foreach(var row in value.Rows)
                     {var src=oldTopMaster.Data.Rows.SingleOrDefault(r=>r.Id==row.Id);
@@ -120,7 +119,7 @@ public sealed partial class Workspace
                 var sch=MasterNoteSchemaConflictSpike.Merge.Compare(Schema(WorkingData(master,part.Baseline)),Schema(WorkingData(master,master.Data)),Schema(WorkingData(master,part.Draft)),token);
                 MasterNoteConflictSpike.Conflict[] rows=[];
                 string? error=null;
-                try{var cols=MasterNoteSchemaConflictSpike.Merge.Finalize(sch,columns?.GetValueOrDefault(master.Id) ?? new(),[],token);rows=MasterNoteConflictSpike.Merge.Compare(ConflictRows(cols,part.Baseline),ConflictRows(cols,master.Data),ConflictRows(cols,part.Draft),cols.Select(c=>c.Id).ToArray(),MergeKeys(master),token).Conflicts.ToArray();}
+                try{var cols=MasterNoteSchemaConflictSpike.Merge.Finalize(sch,columns?.GetValueOrDefault(master.Id) ?? new(),[],token);rows=MasterNoteConflictSpike.Merge.Compare(MasterNoteIntegrationSpike.Pipeline.Project(part.Baseline,cols),MasterNoteIntegrationSpike.Pipeline.Project(master.Data,cols),MasterNoteIntegrationSpike.Pipeline.Project(part.Draft,cols),cols.Select(c=>c.Id).ToArray(),MergeKeys(master),token).Conflicts.ToArray();}
                 catch(InvalidDataException e){error=e.Message;}
                 comparisons.Add(new MasterComparison(master.Id,sch.Conflicts.ToArray(),rows,error));
             }

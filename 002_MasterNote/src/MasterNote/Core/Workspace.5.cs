@@ -212,20 +212,31 @@ public sealed partial class Workspace
             AllowEdit(); if (state.History.Length != 0) gate.RequireHistory();
             var master = state.Masters.Single(m => m.Id == masterId);
             var generated = master.Generated ?? throw new InvalidDataException("採番列の指定がありません");
-            // Only rows whose DeleteFlag is exactly "0" are matched. Rows without that attribute
-            // are skipped.
-            var targetKeys = master.Data.Rows.Where(r => r.Attributes.GetValueOrDefault("DeleteFlag") == "0").Select(r => r.Id).ToArray();
+            // Rows waiting for a DB-assigned id are those whose key cells are null, as
+            // GeneratedIdImport.Apply demands of its pending rows.
+            var targetKeys = master.Data.Rows.Where(r => master.Keys.All(k => r.Values[k].Kind == "null")).Select(r => r.Id).ToArray();
             var identified = PhysicalData(master, MasterNoteIntegrationSpike.GeneratedIdImport.ApplyCsv(WorkingData(master, master.Data), csv, master.Keys, generated.MatchColumns, targetKeys, false, nullToken));
-            var masters = state.Masters.Select(m => m.Id == masterId ? m with { Data = identified, Created = false, JsonStorage = Maps(m, new() { MasterId = m.Id, Parts = m.Parts.ToDictionary(p => p, _ => PartAction.Modify) }, identified) } : m).ToArray();
-            // Each case is replayed on the new masters, with the reconciled master replacing its
-            // imported baseline.
-            var cases = state.Cases.Select(c => ReplayCase(c with { ImportedBaselines = [..(c.ImportedBaselines ?? []).Where(m => m.Id != masterId), ..masters.Where(m => m.Id == masterId)] }, masters)).ToArray();
+            var masters = state.Masters.Select(m => m.Id == masterId ? m with { Data = identified } : m).ToArray();
+            // Each case is replayed on the reconciled master, which also replaces an imported
+            // baseline in a case that already holds one for it.
+            var reconciled = masters.Single(m => m.Id == masterId);
+            var cases = state.Cases.Select(c => ReplayCase(c with { ImportedBaselines = c.ImportedBaselines?.Select(m => m.Id == masterId ? reconciled : m).ToArray() }, reconciled)).ToArray();
             var r = new Revision(Guid.NewGuid().ToString("N"), gate.Edition == MasterNoteLicenseProbe.Edition.Team ? state.History.LastOrDefault()?.Id : null, "採番ID照合", Copy(state.Masters), Copy(masters), "observation", null, DateTimeOffset.UtcNow);
             // The output baseline moves to the reconciled masters, so reconciled IDs never show up
             // as a current difference.
             var next = state with { Masters = masters, Cases = cases, OutputBaseline = Copy(masters), History = gate.Edition == MasterNoteLicenseProbe.Edition.Team ? [.. state.History, r] : [] };
             Validate(next); state = next;
         } }
+
+    /// <summary>
+    /// Rebases the case's part of the reconciled master: its data becomes the baseline, and the
+    /// case's edits are merged onto it as Confirm merges them.
+    /// </summary>
+    static ChangeCase ReplayCase(ChangeCase changeCase, Master reconciled) => changeCase with
+    {
+        Parts = [.. changeCase.Parts.Select(p => p.MasterId != reconciled.Id ? p
+            : p with { Baseline = Copy(reconciled.Data), Draft = MergeData(reconciled, p, Token(reconciled)) })]
+    };
 
     public SqlPlan[] GenerateCase(string caseId, MasterNoteSqlSpike.Db db) { lock (sync)
     {

@@ -2,8 +2,6 @@ using System.Buffers;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using MasterNoteAttachmentSpike;
-using MasterNoteVersionControlSpike;
 using MasterNoteSchemaSpike;
 using MasterNoteDiffSpike;
 using MasterNoteIntegrationSpike;
@@ -179,6 +177,9 @@ public sealed partial class Workspace
                     definition = definition with { Data = MergeData(definition, part, Token(state)) };
             }
             var keys = MergeKeys(definition);
+            // DB exports spell flags and datetimes their own way, so keys compare by CompareSignature.
+            string key(Row row) => JsonSerializer.Serialize(keys.Select(k => CompareSignature(row.Values[k])).ToArray());
+            string Summary(Row row) => string.Join(" / ", keys.Select(k => definition.Data.Columns.Single(c => c.Id == k).DisplayLabel + "=" + Display(row.Values[k])));
             // The configured column order is dropped when reading a DB export.
             var compareSettings = settings with { ColumnOrder = null };
             var expectedData = definition.Data;
@@ -211,7 +212,7 @@ public sealed partial class Workspace
                     else
                         try
                         {
-                            if (Normal(left) != Normal(right))
+                            if (CompareSignature(left) != CompareSignature(right))
                                 differences.Add(new(Summary(actual), column.DisplayLabel,
                                     Display(left), Display(right), "値の不一致"));
                         }
@@ -249,6 +250,7 @@ public sealed partial class Workspace
             if (state.History.Length != 0) gate.RequireHistory();
             var master = state.Masters.Single(m => m.Id == masterId);
             var rows = CsvReimport.Read(master.Data, csv, MergeKeys(master), false, nullToken);
+            string key(Row row) => JsonSerializer.Serialize(MergeKeys(master).Select(k => CompareSignature(row.Values[k])).ToArray());
             ValidateData(master, master.Data with { Rows = rows });
             var observed = rows.ToDictionary(key);
             var localKeys = master.Data.Rows.Select(key).ToHashSet();
