@@ -27,7 +27,7 @@ public sealed class ColumnWindow : Window
     {
         Title="列設定";Width=1100;Height=650;
         var root=new DockPanel{Margin=new(18)};
-        root.Children.Add(new TextBlock{Text="名前・桁数・必須設定・固定既定値を変更できます。既存列の型変換と計算生成列の変更は初版対象外です。",TextWrapping=TextWrapping.Wrap}.Dock(Dock.Top));
+        root.Children.Add(new TextBlock{Text="名前・桁数・必須設定・固定既定値を変更できます。既存列の型変換と計算生成列の変更は初版対象外です。",TextWrapping=TextWrapping.Wrap,[DockPanel.DockProperty]=Dock.Top});
         var controls=new List<Func<Column>>();
         var jsonEditors=new Dictionary<string,Dictionary<Db,ComboBox>>();
         var tabs=new TabControl();
@@ -167,7 +167,7 @@ public sealed class ColumnWindow : Window
         };
         var cancel=new Button{Content="取消"};cancel.Click+=(_,_)=>Close();
         actions.Children.Add(add);actions.Children.Add(applyButton);actions.Children.Add(cancel);actions.Children.Add(error);
-        root.Children.Add(actions.Dock(Dock.Bottom));
+        DockPanel.SetDock(actions,Dock.Bottom);root.Children.Add(actions);
         root.Children.Add(tabs);
         Content=root;
 

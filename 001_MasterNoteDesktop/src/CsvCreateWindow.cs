@@ -66,7 +66,7 @@ namespace MasterNote.Desktop
                     var keys = entries.Where(d => d.Key).Select(d => d.Column.Id).ToArray();
                     // For each Db, this maps the id of every json column to its storage type. When
                     // there are no json columns, each inner map is empty.
-                    var jsonLiterals = System.Enum.GetValues<Db>().ToDictionary(db => db, db => cols.Where(c => c.Type == "json").ToDictionary(c => c.Id, _ => db == Db.MySql ? "json" : db == Db.PostgreSql ? "jsonb" : "clob"));
+                    var jsonLiterals = System.Enum.GetValues<Db>().ToDictionary(db => db, db => cols.Where(c => c.Type == "json").ToDictionary(c => c.Id, _ => db == Db.MySQL ? "json" : db == Db.PostgreSQL ? "jsonb" : "clob"));
                     var generatedKeys = entries.Where(d => d.IsGenerated).ToArray();
                     // At most one generated key is allowed. Match columns are gathered from every
                     // entry, whether or not they are key columns.
@@ -191,7 +191,7 @@ namespace MasterNote.Desktop
                     var logicalText = string.IsNullOrWhiteSpace(logicalName.Text) ? null : logicalName.Text.Trim();
                     // For non-decimal types the scale is forced to 0, and for non-flag types the
                     // flags are forced to "01". An emptied size box becomes 0.
-                    return (new Column(id, name.Text ?? "", declaredType, (int)size.Value.GetValueOrDefault(), declaredType == "decimal" ? (int)scale.Value.GetValueOrDefault() : 0, nullable, null, computed.IsChecked == true, Flags: declaredType == "flag" ? flags.SelectedItem?.ToString() ?? "01" : "01", LogicalName: logicalText), isKey, isGenerated, match.IsChecked == true);
+                    return (new Column(id, name.Text ?? "", declaredType, (int)size.Value.GetValueOrDefault(), declaredType == "decimal" ? (int)scale.Value.GetValueOrDefault() : 0, nullable, null, computed.IsChecked == true, FlagValues: declaredType == "flag" ? flags.SelectedItem?.ToString() ?? "01" : "01", LogicalName: logicalText), isKey, isGenerated, match.IsChecked == true);
                 };
                 readers.Add(reader);
                 if (newTable)

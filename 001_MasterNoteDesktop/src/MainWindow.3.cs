@@ -3,8 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using MasterNote.Core;
+using MasterNoteDiffSpike;
+using MasterNoteSchemaSpike;
 using System.Text.Json;
 
 namespace MasterNote.Desktop;
@@ -38,9 +41,9 @@ public sealed partial class MainWindow : Window
         lastMasterIndex = masters.SelectedIndex; lastCaseIndex = cases.SelectedIndex;
         table.Children.Clear(); editors.Clear(); selectedRows.Clear();
         var master = Master;
-        // Data source order is pending input, then this case's Modify draft, then formal data.
-        // SingleOrDefault throws if a case holds two Modify parts for one table.
-        var schema = pending ?? Case?.Parts.SingleOrDefault(p => p.Action == MasterChangeAction.Modify && p.TableId == master.Id)?.Draft ?? master.Data;
+        // Data source order is pending input, then this case's draft, then formal data.
+        // SingleOrDefault throws if a case holds two parts for one table.
+        var schema = pending ?? Case?.Parts.SingleOrDefault(p => p.MasterId == master.Id)?.Draft ?? master.Data;
         rendered = schema;
         // The key is "formal" when no case is selected. Switching case or table resets filters and
         // sort.
@@ -53,9 +56,9 @@ public sealed partial class MainWindow : Window
         recordToolbar.Children.Clear();
         recordToolbar.Children.Add(recordBar);
         var current = Case;
-        // Rows are editable only inside a case that hasn't deleted this table and either modifies
-        // it or added it.
-        var editable = current is not null && !(current.DeletedMasterIds ?? Array.Empty<string>()).Contains(master.Id) && (current.Parts.Any(p => p.Action == MasterChangeAction.Modify && p.TableId == master.Id) || (current.AddedMasters ?? Array.Empty<Master>()).Any(m => m.Id == master.Id));
+        // Rows are editable only inside a case that hasn't deleted this table and either holds a part
+        // for it or added it.
+        var editable = current is not null && !(current.DeletedMasterIds ?? Array.Empty<string>()).Contains(master.Id) && (current.Parts.Any(p => p.MasterId == master.Id) || (current.AddedMasters ?? Array.Empty<Master>()).Any(m => m.Id == master.Id));
         table.Children.Add(new Border { Background=Brush.Parse("#E9EFF5"), Padding=new(10,6), Child=new TextBlock { Text=$"{master.Table}  /  {Case?.Name ?? "正式マスタ · 閲覧専用"}", FontWeight=FontWeight.SemiBold, MaxWidth=760, TextWrapping=TextWrapping.Wrap }});
         var header=Bar(); header.Children.Add(new TextBlock{Text="選択",Width=48}); header.Children.Add(new TextBlock{Text="行",Width=40});
         foreach(var c in schema.Columns)
@@ -127,6 +130,51 @@ public sealed partial class MainWindow : Window
             }
             table.Children.Add(new Border{ Child=rowBar, BorderBrush=Brush.Parse("#DFE6ED"), BorderThickness=new(0,0,0,1), Background=Brush.Parse(n%2==0?"#F4F7FA":"#FFFFFF")});
         }
+    }
+    private void CancelEdit()
+    {
+        // Pending grid input is dropped and the table is drawn again from the draft or the
+        // official data.
+        SetDirty(false);
+        Render();
+        status.Text = "入力を取り消しました。";
+    }
+    private void ToggleRow(string rowId, bool selected)
+    {
+        if (selected) selectedRows.Add(rowId); else selectedRows.Remove(rowId);
+    }
+    /// <summary>
+    /// CaptureInput and Apply read only the editors, so a flag's check box state is copied into
+    /// them: checked is Y or 1, unchecked N or 0, indeterminate NULL.
+    /// </summary>
+    private void ChangeCell(Row row, Column column)
+    {
+        SetDirty(true);
+        if (column.Type != "flag" || !editors.TryGetValue((row.Id, column.Id), out var editor)) return;
+        var flag = table.GetLogicalDescendants().OfType<CheckBox>().Single(box => box.Name == "Flag" + row.Id + column.Id);
+        if (flag.IsChecked is { } isChecked) editor.Value.Text = isChecked ? (column.FlagValues == "YN" ? "Y" : "1") : (column.FlagValues == "YN" ? "N" : "0");
+        editor.Mode.SelectedIndex = flag.IsChecked is null ? 1 : 0;
+    }
+    private Task ViewJson(Row row, Column column) => EditCellValue(row, column, (text, apply) => new JsonValueWindow(text, apply));
+    private Task ChooseDate(Row row, Column column) => EditCellValue(row, column, (text, apply) => new DateValueWindow(text, column.Type == "datetime", apply));
+    /// <summary>
+    /// Opens the value dialog on the cell's text and puts what it returns back into the cell's
+    /// editors; null means NULL.
+    /// </summary>
+    private async Task EditCellValue(Row row, Column column, Func<string, Action<string?>, Window> open)
+    {
+        try
+        {
+            var editor = editors[(row.Id, column.Id)];
+            var applied = false; string? result = null;
+            await open(editor.Mode.SelectedIndex == 0 ? editor.Value.Text ?? "" : "", value => { applied = true; result = value; }).ShowDialog(this);
+            if (!applied) return;
+            editor.Value.Text = result ?? "";
+            SetDirty(true);
+            // A changed mode redraws the grid from the captured input.
+            editor.Mode.SelectedIndex = result is null ? 1 : 0;
+        }
+        catch (Exception ex) { Error(ex); }
     }
     /// <summary>
     /// Filters and sort change only the displayed rows. The grid is rebuilt from input captured

@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
             // Mode 1 stores NULL and mode 2 the DB default; otherwise the typed text is kept, with
             // decimal stored under the number type and missing text as "".
             return input.Mode.SelectedIndex switch { 1 => new Cell("null"), 2 => new Cell("default"),
-                _ => new Cell(column.Type == "decimal" ? "number" : column.Type, input.Text.Text ?? "") };
+                _ => new Cell(column.Type == "decimal" ? "number" : column.Type, input.Value.Text ?? "") };
         })}).ToArray();
         workspace.Edit(change.Id, Master.Id, data with { Rows = rows });
         // Any earlier comparison is dropped, so Confirm cannot merge a result taken before this
@@ -99,20 +99,27 @@ public sealed partial class MainWindow : Window
         resolutions = null;
         var selected = Case ?? throw new InvalidDataException("案件を選択してください");
         compared = workspace.Compare(selected.Id);
+        var tables = workspace.CaseMasters(selected.Id);
+        // A table counts as changed when the case adds or deletes it or its draft differs from its
+        // baseline.
+        bool HasVisibleChanges(MasterComparison masterDiff) =>
+            (selected.AddedMasters ?? []).Any(m => m.Id == masterDiff.MasterId) || (selected.DeletedMasterIds ?? []).Contains(masterDiff.MasterId)
+            || selected.Parts.Any(p => p.MasterId == masterDiff.MasterId && System.Text.Json.JsonSerializer.Serialize(p.Draft) != System.Text.Json.JsonSerializer.Serialize(p.Baseline));
         detail.Text = selected.Name + " / 対象TBL " + compared.Masters.Length + "件\n" + string.Join("\n", compared.Masters.Select(masterDiff =>
-            (masterDiff.HasVisibleChanges || masterDiff.ConflictColumns.Length > 0 ? "LAT " : "SLV ") + masterDiff.Table));
+            (HasVisibleChanges(masterDiff) || masterDiff.Columns.Length > 0 ? "LAT " : "SLV ") + tables.Single(m => m.Id == masterDiff.MasterId).Table));
         status.Text = "案件全体の変更を確認しました。未解決の競合がある場合は『競合を解決』へ進んでください。";
     }
-    private void Confirm()
+    private Revision Confirm()
     {
         RequireClean();
         var result = compared ?? throw new InvalidDataException("先に比較してください");
         // Blocks confirming a comparison made for a different case than the one now selected.
         if (Case?.Id != result.CaseId) throw new InvalidDataException("選択案件が変わりました。再比較してください");
-        workspace.Confirm(result, resolutions); unsaved = true; Refresh();
+        var revision = workspace.Confirm(result, resolutions); unsaved = true; Refresh();
         // A registered system gets its management file written right after the merge.
         if (currentSystem is not null) WriteManagement(catalog.ManagementPath(currentSystem));
         status.Text = "案件全体の統合を確定しました。DBへの接続や反映は行っていません。";
+        return revision;
     }
     private async Task<string?> PickOpen(string title)
     {
@@ -164,8 +171,8 @@ public sealed partial class MainWindow : Window
         // Registration must not depend on where the old file lived.
         var fixedPath = catalog.ManagementPath(system);
         Directory.CreateDirectory(Path.GetDirectoryName(fixedPath)!);
-        // History is kept only for the Lifetime edition.
-        next.Save(fixedPath, next.Edition == Edition.Lifetime, false);
+        // History is kept only for the Team edition.
+        next.Save(fixedPath, next.Edition == Edition.Team, false);
         catalog.Register(system.Id, system.Name, system.Database);
         // Autosave stops before workspace and file are swapped and restarts after.
         await StopAutoSave();
@@ -208,7 +215,7 @@ public sealed partial class MainWindow : Window
         {
             await RunProcessing("案件を保存しています…", async () =>
             {
-                var keepHistory = workspace.Edition == Edition.Lifetime;
+                var keepHistory = workspace.Edition == Edition.Team;
                 await Task.Run(() => workspace.Save(path, keepHistory));
                 file = path;
                 unsaved = false;

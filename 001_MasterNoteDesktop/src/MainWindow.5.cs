@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
     /// stores null, 2 stores default, and anything else stores the text, with "decimal" recorded as
     /// "number".
     /// </summary>
-    Snapshot CaptureInput() { var data=rendered??throw new InvalidDataException("テーブルを選択してください。"); return data with { Rows=data.Rows.Select(row=>row with { Values=data.Columns.ToDictionary(col=>col.Id,col=>col.Computed||!editors.ContainsKey((row.Id,col.Id))?row.Values[col.Id]:editors[(row.Id,col.Id)].State.SelectedIndex switch { 1=>new Cell("null",null), 2=>new Cell("default",null), _=>new Cell(col.Type=="decimal"?"number":col.Type,editors[(row.Id,col.Id)].Value.Text??"") }) }).ToArray() }; }
+    Snapshot CaptureInput() { var data=rendered??throw new InvalidDataException("テーブルを選択してください。"); return data with { Rows=data.Rows.Select(row=>row with { Values=data.Columns.ToDictionary(col=>col.Id,col=>col.Computed||!editors.ContainsKey((row.Id,col.Id))?row.Values[col.Id]:editors[(row.Id,col.Id)].Mode.SelectedIndex switch { 1=>new Cell("null",null), 2=>new Cell("default",null), _=>new Cell(col.Type=="decimal"?"number":col.Type,editors[(row.Id,col.Id)].Value.Text??"") }) }).ToArray() }; }
 
     async Task Pull() { RequireClean(); var source=await PickOpen("最新版の正式共有ファイルを選択"); if(source==null)return; workspace.Pull(source); unsaved=true; Refresh(); status.Text="最新版を取り込みました。作業中案件は保持しています。"; }
     async Task Shared() { RequireClean(); await Task.CompletedTask; var out2=OutputFile("正式マスタ","共有","shared.mnpack"); workspace.SaveShared(out2); status.Text="正式共有ファイルを保存しました："+out2; }

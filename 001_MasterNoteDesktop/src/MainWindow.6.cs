@@ -30,6 +30,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(title);
         // The field is pointed at this dialog's text block so that RefreshApplicationNotes writes
         // into it.
+        applicationRevision = revision;
         applicationNotes = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 16) };
         RefreshApplicationNotes();
         var notes = new ScrollViewer { Content = applicationNotes, MaxHeight = 180 };
@@ -42,7 +43,7 @@ public sealed partial class MainWindow : Window
         {
             Name = "ExportHistorySql",
             Content = "この履歴のSQLを出力",
-            IsEnabled = workspace.Edition == Edition.Business && revision.Kind == "case"
+            IsEnabled = workspace.Edition == Edition.Team && revision.Kind == "case"
         };
         exportHistory.Click += async (_, _) => await ExportHistory(revision);
         actions.Children.Add(exportHistory);
@@ -82,7 +83,7 @@ public sealed partial class MainWindow : Window
                 var from = before?.Data.Rows.SingleOrDefault(r => r.Id == rowId);
                 var to = after?.Data.Rows.SingleOrDefault(r => r.Id == rowId);
                 if (JsonSerializer.Serialize(from) == JsonSerializer.Serialize(to)) continue;
-                changes.Children.Add(new Border { Padding = new Thickness(12), Background = Brush.Parse(from is null ? "#E5F5ED" : to is null ? "#FDEBEC" : "#FFF4D9"), Child = new TextBlock { Text = (from is null ? "追加" : to is null ? "削除" : "変更") + "\n変更前：" + RowSummary(before, from) + "\n変更後：" + RowSummary(after, to), TextWrapping = TextWrapping.Wrap } });
+                changes.Children.Add(new Border { Padding = new Thickness(12), Background = Brush.Parse(from is null ? "#E5F5ED" : to is null ? "#FDEBEC" : "#FFF4D9"), Child = new TextBlock { Text = (from is null ? "追加" : to is null ? "削除" : "変更") + "\n変更前：" + HistoryLabel(before!, from) + "\n変更後：" + HistoryLabel(after!, to), TextWrapping = TextWrapping.Wrap } });
             }
         }
         if (changes.Children.Count == 0) changes.Children.Add(new TextBlock { Text = "データ・列定義に変更はありません。" });
@@ -90,6 +91,27 @@ public sealed partial class MainWindow : Window
         dialog.Content = panel;
         dialog.ShowDialog(this);
     }
+    /// <summary>
+    /// Writes the open history dialog's status and notes; the revision is the one ShowHistory
+    /// opened.
+    /// </summary>
+    private void RefreshApplicationNotes()
+    {
+        if (applicationNotes is null || applicationRevision is null) return;
+        applicationNotes.Text = "反映状況：" + HistoryApplyStatus(applicationRevision) + string.Concat(workspace.RevisionNotes(applicationRevision.Id).Select(note =>
+            "\n" + note.RecordedAt.ToLocalTime().ToString("yyyy/MM/dd HH:mm:ss") + " / " + (note.Kind == "applied" ? "反映成功" : "反映失敗") + " / " + note.Author + "：" + note.Text));
+    }
+    private async Task RecordApplication(Revision revision, bool failed)
+    {
+        try
+        {
+            await Note(failed, revision, TopLevel.GetTopLevel(applicationNotes) as Window);
+            RefreshApplicationNotes();
+        }
+        catch (Exception ex) { Error(ex); }
+    }
+    TextBlock? applicationNotes;
+    Revision? applicationRevision;
     private async Task Restore()
     {
         if (workspace.Edition == Edition.Free)
@@ -115,7 +137,8 @@ public sealed partial class MainWindow : Window
         if (backups.Length == 0) throw new InvalidDataException("世代バックアップがありません");
         // Generation 1 is labelled as the newest. Any other number n is labelled "n 世代前", e.g. 3
         // gives "3 世代前".
-        var choices = backups.Select(b => new BackupChoice(b.Id, b.GenerationNumber) { BackupPath = b.Path, Label = b.CreatedAtUtc.ToLocalTime() + "　／　保存世代 " + b.GenerationNumber + "（" + (b.GenerationNumber == 1 ? "最新" : b.GenerationNumber + " 世代前") + "）" }).ToArray();
+        // ListBackups lists the newest first, so the generation number is the 1-based place.
+        var choices = backups.Select((b, index) => new BackupChoice(b.SavedAt.ToLocalTime() + "　／　保存世代 " + (index + 1) + "（" + (index == 0 ? "最新" : index + 1 + " 世代前") + "）", "バックアップ：" + b.Id)).ToArray();
         var picker = new BackupPickerWindow(currentSystem?.Name ?? Path.GetFileNameWithoutExtension(path), choices);
         // Closing the picker without a choice returns null and cancels. The index works for both
         // backups and choices because choices is a one-to-one Select over backups.
@@ -189,7 +212,7 @@ public sealed partial class MainWindow : Window
     {
         // There is no auto-save without a file path or in the Free edition.
         if (file is null || workspace.Edition == Edition.Free) return;
-        autoSave = new AutoSave(workspace, file, workspace.Edition == Edition.Business, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(2));
+        autoSave = new AutoSave(workspace, file, workspace.Edition == Edition.Team, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(2));
         saveTimer.Start();
     }
 
@@ -253,7 +276,7 @@ public sealed partial class MainWindow : Window
     private void WriteManagement(string path)
     {
         RequireClean();
-        workspace.Save(path, workspace.Edition == Edition.Business, false);
+        workspace.Save(path, workspace.Edition == Edition.Team, false);
         file = path;
         unsaved = false;
     }

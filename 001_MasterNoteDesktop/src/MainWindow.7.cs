@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 namespace MasterNote.Desktop;
 public sealed partial class MainWindow : Window
 {
-static readonly string IssuerKey=LoadIssuerKey();
 async Task<string?> Prompt(string title,string explanation,string initial="",Window? owner=null)
 {var dialog=new Window{Title=title,Width=600,Height=260};
 var box=new StackPanel{Margin=new(16),Spacing=12};
@@ -56,9 +55,11 @@ ok.Click+=(_,_)=>dialog.Close(picker.SelectedIndex);
 box.Children.Add(ok);
 dialog.Content=box;
 var selected=await dialog.ShowDialog<int?>(this);if(selected is null)return;
-var path=catalog.NewOutput(currentSystem!,revisions[selected.Value].CaseName,Database+"_履歴SQL");
-workspace.ExportRevision(revisions[selected.Value].Id,Database,path);
-status.Text="履歴のSQLを出力しました："+path;}
+await ExportHistory(revisions[selected.Value]);}
+async Task ExportHistory(Revision revision)
+{try{var path=catalog.NewOutput(currentSystem!,revision.CaseName??"",Database+"_履歴SQL");
+workspace.ExportRevision(revision.Id,Database,path);
+status.Text="履歴のSQLを出力しました："+path;}catch(Exception ex){Error(ex);}}
 string OutputFile(string subject,string role,string name)
 {var folder=catalog.NewOutput(currentSystem!,subject,role);
 Directory.CreateDirectory(folder);
@@ -85,7 +86,7 @@ try{if(currentSystem is not null){if(dirty)Apply();if(unsaved)WriteManagement(ca
 void saved(object? sender,EventArgs e)
 {if(autoSave is null)return;
 // unsaved is cleared only when the current state is reported saved.
-if(autoSave.IsCurrentSaved){unsaved=false;if(!dirty)status.Text="自動保存済み："+file;}else if(autoSave.LastResult is SaveResult.Busy or SaveResult.Failed)status.Text="自動保存を停止しています："+autoSave.Error;}
+if(autoSave.IsCurrentSaved){unsaved=false;if(!dirty)status.Text="自動保存済み："+file;}else if(autoSave.LastResult is SaveResult.PermissionDenied or SaveResult.Failed)status.Text="自動保存を停止しています："+autoSave.Error;}
 async void closed(object? sender,EventArgs e)=>await StopAutoSave();
 async void system(object? sender,SelectionChangedEventArgs e)=>await SwitchSystem();
 bool IsSelected(RegisteredSystem x)=>x.Id==catalog.Navigation().LastSystemId;

@@ -6,10 +6,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using MasterNote.Core;
 using MasterNoteDiffSpike;
-using MasterNoteFileSpike;
 using MasterNoteIntegrationSpike;
-using MasterNoteJsonSpike;
-using MasterNoteOracleSpike;
 using MasterNoteSchemaSpike;
 using MasterNoteSqlSpike;
 using System;
@@ -36,9 +33,9 @@ public sealed partial class MainWindow : Window {
         var panel = new StackPanel { Margin = new Thickness(16), Spacing = 8 };
         var picks = new Dictionary<string, ComboBox>();
         foreach (var column in columns) {
-            // SQL Server offers only json and PostgreSQL json or jsonb. Any other database value
+            // MySQL offers only json and PostgreSQL json or jsonb. Any other database value
             // gets clob or varchar2.
-            var allowed = db == Db.SQLServer ? new[] { "json" } : db == Db.PostgreSQL ? new[] { "json", "jsonb" } : new[] { "clob", "varchar2" };
+            var allowed = db == Db.MySQL ? new[] { "json" } : db == Db.PostgreSQL ? new[] { "json", "jsonb" } : new[] { "clob", "varchar2" };
             // A storage type set on the case part overrides the master's. If neither has one,
             // current is null.
             var current = part?.JsonStorage?.GetValueOrDefault(db)?.GetValueOrDefault(column.Id)
@@ -65,7 +62,9 @@ public sealed partial class MainWindow : Window {
         unsaved = true; compared = null; status.Text = "JSON保存型を下書きへ反映しました。";
     }
     private async Task ShowComparison() {
-        Compare(); var selected = Case;
+        // A comparison that 「競合を解決」 made for this case keeps its conflict choices.
+        if (compared is null || compared.CaseId != Case?.Id) Compare();
+        var selected = Case!;
         var dialog = new Window { Title = "変更の比較 — " + selected.Name, Width = 1000, Height = 720, MinWidth = 700, MinHeight = 500 };
         var root = new DockPanel { Margin = new Thickness(20) };
         var commands = new StackPanel { Spacing = 10 };
@@ -75,18 +74,16 @@ public sealed partial class MainWindow : Window {
         // Integration stays disabled until the user confirms that SQL was applied and checked.
         check.IsCheckedChanged += (_, _) => integrate.IsEnabled = check.IsChecked == true;
         integrate.Click += async (_, _) => { try {
-            var result = await Track("案件のマスタを統合", () => workspace.IntegrateAsync(selected.Id));
-            Refresh();
-            SelectedId = workspace.Cases.FirstOrDefault(c => c.Id == selected.Id)?.Id;
-            foreach (Control child in Children) child.IsEnabled = true;
-            message.Text = "統合前バージョンを作成しました：" + result.VersionId;
+            Revision? result = null;
+            await RunProcessing("案件のマスタを統合しています…", () => { result = Confirm(); return Task.CompletedTask; });
+            message.Text = "統合前バージョンを作成しました：" + result!.Id;
             unsaved = true; compared = null; status.Text = "統合済み。SQLを出力して各データベースへ反映してください。";
             dialog.Close();
         } catch (Exception ex) { message.Text = UserNotifications.ErrorText(ex.Message); UserNotifications.Show(dialog, "マスタ統合に失敗しました", message.Text, true); } };
         commands.Children.Add(Bar(
-            Button("SQLを出力", () => ExportSql()),
-            Button("反映成功を記録", () => Record(RecordApplication(selected.Id, true))),
-            Button("反映失敗を記録", () => Record(RecordApplication(selected.Id, false))),
+            Button("SQLを出力", Export),
+            Button("反映成功を記録", () => Note(false, null, dialog)),
+            Button("反映失敗を記録", () => Note(true, null, dialog)),
             integrate,
             Button("閉じる", dialog.Close)));
         commands.Children.Add(check); commands.Children.Add(message);
@@ -94,7 +91,7 @@ public sealed partial class MainWindow : Window {
         var stack = new StackPanel { Spacing = 12 };
         stack.Children.Add(new TextBlock { Text = selected.Name, FontSize = 20, FontWeight = FontWeight.Bold });
         stack.Children.Add(new TextBlock { Text = detail.Text, TextWrapping = TextWrapping.Wrap });
-        foreach (var master in workspace.CaseMasters(selected.Id).Where(m => m.BranchId == selected.BranchId)) {
+        foreach (var master in workspace.CaseMasters(selected.Id).Where(m => selected.Parts.Any(p => p.MasterId == m.Id) || (selected.AddedMasters ?? []).Any(a => a.Id == m.Id))) {
             var part = selected.Parts.SingleOrDefault(p => p.MasterId == master.Id);
             var after = part?.Draft ?? master.Data;
             // Without any baseline, the before side has the same columns but no rows, so every row
@@ -112,7 +109,7 @@ public sealed partial class MainWindow : Window {
                 // as a change.
                 var changed = old != null && next != null && after.Columns.Any(c => !old.Values.ContainsKey(c.Id) || Diff.Signature(old.Values[c.Id]) != Diff.Signature(next.Values[c.Id]));
                 if (old == null || next == null || changed) {
-                    var text = old == null ? $"追加：{Row(next!)}" : next == null ? $"削除：{Row(old)}" : $"変更前：{Row(old)}\n変更後：{Row(next)}";
+                    var text = old == null ? $"追加：{HistoryLabel(master, next!)}" : next == null ? $"削除：{HistoryLabel(master, old)}" : $"変更前：{HistoryLabel(master, old)}\n変更後：{HistoryLabel(master, next)}";
                     stack.Children.Add(new Border { Background = Brush.Parse(old == null ? "#E7F5ED" : next == null ? "#FCECEE" : "#FFF4D6"), Padding = new Thickness(10), Child = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap } });
                 }
             }

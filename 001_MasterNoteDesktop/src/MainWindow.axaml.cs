@@ -39,6 +39,7 @@ public sealed partial class MainWindow : Window
 
         // ② left column: system level group, then case level group.
         var navigation = new StackPanel { Spacing = 12, Width = 280 };
+        void Section(string title) => navigation.Children.Add(new TextBlock { Text = title, FontWeight = FontWeight.Bold });
 
         Section("システム");
         navigation.Children.Add(systems);
@@ -63,7 +64,7 @@ public sealed partial class MainWindow : Window
         systemActions.Children.Add(Button("共有された正式マスタを統合", Branch));
         systemActions.Children.Add(Button("案件を引継ぎ受取", Receive));
         systemActions.Children.Add(Button("正式マスタのDB既定値・計算結果を取込", Observe));
-        systemActions.Children.Add(Button("正式マスタと実DBのCSVを照合", CheckProductionWithCsv));
+        systemActions.Children.Add(Button("正式マスタと実DBのCSVを照合", () => CompareDbCsv(false)));
 
         var systemPanel = new StackPanel { Width = 280, Spacing = 14 };
         systemPanel.Children.Add(new TextBlock { Text = "システム全体の操作", FontWeight = FontWeight.Bold });
@@ -91,6 +92,16 @@ public sealed partial class MainWindow : Window
             },
         };
         sideTabs.SelectionChanged += (_, _) => SyncAdministratorTabs();
+        // The 履歴 tab lists each revision the workspace shows, which is none outside the Team
+        // edition.
+        void SyncAdministratorTabs()
+        {
+            historyItems.Children.Clear();
+            var revisions = workspace.Read().History;
+            if (revisions.Length == 0) historyItems.Children.Add(new TextBlock { Text = "表示できる確定履歴はありません。履歴の保持と閲覧はチーム版です。", TextWrapping = TextWrapping.Wrap });
+            foreach (var revision in revisions)
+                historyItems.Children.Add(Button((revision.CaseName ?? revision.Kind) + "\n" + HistoryDate(revision) + "\n" + HistoryApplyStatus(revision), () => ShowHistory(revision)));
+        }
         Border sidebar = new()
         {
             Name = "Sidebar",
@@ -105,6 +116,7 @@ public sealed partial class MainWindow : Window
         DockPanel.SetDock(sidebar, Dock.Left);
         root.Children.Add(sidebar);
 
+        void SetSidebarVisible(bool visible) => sidebar.IsVisible = visible;
         var menuButton = Button("☰ メニュー", () => SetSidebarVisible(true));
         menuButton.Margin = new Thickness(0, 0, 20, 0);
         DockPanel.SetDock(menuButton, Dock.Left);
@@ -123,12 +135,18 @@ public sealed partial class MainWindow : Window
         actions.Children.Add(status);
 
         var other = new StackPanel { Spacing = 8 };
-        AddCaseActionGroup("案件の出力", Bar(databases, Button("レビューを出力", Review), Button("全量CSVを出力", Export), Button("差分CSVを出力", ExportDiff)));
+        void AddCaseActionGroup(string title, Control content)
+        {
+            other.Children.Add(new TextBlock { Text = title, FontWeight = FontWeight.Bold });
+            other.Children.Add(content);
+        }
+        AddCaseActionGroup("案件の出力", Bar(databases, Button("レビューを出力", Review), Button("全量CSVを出力", () => CsvOutput(false)), Button("差分CSVを出力", () => CsvOutput(true))));
         AddCaseActionGroup("案件の統合・引継ぎ", Bar(Button("競合を解決", Resolve), Button("最新版を取込", Pull), Button("案件を引継ぎ出力", Handoff)));
-        AddCaseActionGroup("DBとの一致確認・反映記録", Bar(Button("案件の反映予定データと実DBのCSVを照合", CheckDeploymentWithCsv), Button("反映成功を記録", MarkDeploySucceeded), Button("反映失敗を記録", MarkDeployFailed)));
+        AddCaseActionGroup("DBとの一致確認・反映記録", Bar(Button("案件の反映予定データと実DBのCSVを照合", () => CompareDbCsv(true)), Button("反映成功を記録", () => Note(false)), Button("反映失敗を記録", () => Note(true))));
         caseActions.Content = other;
         actions.Children.Add(caseActions);
         DockPanel.SetDock(actions, Dock.Top);
+        main.Children.Add(actions);
         // The grid is inside a ScrollViewer so a large table — like system
         // logs — scrolls both ways instead of spilling past the window edge
         // (issue #191). Its content still stretches to the viewport.
@@ -167,8 +185,8 @@ public sealed partial class MainWindow : Window
 
     private async Task NewSystem()
     {
-        // The free trial cannot register systems, so nothing is touched before the notice.
-        if (workspace.Edition == Edition.FreeTrial)
+        // The free edition cannot register systems, so nothing is touched before the notice.
+        if (workspace.Edition == Edition.Free)
         {
             await ShowNotice("無料版で利用できる機能", "無料版では、サンプルデータの閲覧・編集をご利用いただけます。実際のマスタの登録・保存・出力は対象外です。ご購入済みの場合は、右上の『ライセンスを読み込む』から、お持ちのライセンスを読み込んでください。");
             return;
@@ -210,12 +228,12 @@ public sealed partial class MainWindow : Window
         // protected.
         if (activeLicense is not null) next.Activate(activeLicense);
         next.SetSystemMetadata(result.Value.Name, result.Value.Database);
-        var initialCase = next.CreateCase("初期構築");
+        var initialCase = next.CreateCase("初期構築", []);
         var system = new RegisteredSystem(next.Read().ProjectId, result.Value.Name, result.Value.Database, false);
         var path = catalog.ManagementPath(system);
         // The folder may not exist for a new system, and Save needs it.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        next.Save(path, protect: next.Edition == Edition.PaidLicense);
+        next.Save(path, teamFile: next.Edition == Edition.Team);
         // The system is registered in the catalog only after its management file has been written.
         catalog.Register(system.Id, system.Name, system.Database);
         // Do not overwrite work in an already open system.

@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
     readonly StackPanel table = new() { Spacing = 6 };
     readonly StackPanel recordToolbar = new() { Spacing = 6, Name = "RecordToolbar" };
     readonly TextBox caseName = new() { PlaceholderText = "案件名", Width = 200 };
-    readonly Dictionary<(string Record, string Column), (ComboBox Target, TextBox Value)> editors = [];
+    readonly Dictionary<(string Record, string Column), (ComboBox Mode, TextBox Value)> editors = [];
     Master[] masterChoices = [];
     readonly HashSet<string> selectedRows = [];
     readonly TextBlock licenseBadge = new() { Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0) };
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
                 // are saved.
                 if (!dirty) status.Text = $"自動保存済み：{file}";
             }
-            else if (autoSave.LastResult is SaveResult.Failed or SaveResult.TimedOut)
+            else if (autoSave.LastResult is SaveResult.Failed or SaveResult.PermissionDenied)
                 status.Text = $"自動保存を停止しています：{autoSave.Error}";
         };
         Closed += async (_, _) => await StopAutoSave();
