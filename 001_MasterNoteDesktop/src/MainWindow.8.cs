@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window {
                 // as a change.
                 var changed = old != null && next != null && after.Columns.Any(c => !old.Values.ContainsKey(c.Id) || Diff.Signature(old.Values[c.Id]) != Diff.Signature(next.Values[c.Id]));
                 if (old == null || next == null || changed) {
-                    var text = old == null ? $"追加：{HistoryLabel(master, next!)}" : next == null ? $"削除：{HistoryLabel(master, old)}" : $"変更前：{HistoryLabel(master, old)}\n変更後：{HistoryLabel(master, next)}";
+                    var text = old == null ? $"追加：{HistoryLabel(master with { Data = after }, next!)}" : next == null ? $"削除：{HistoryLabel(master with { Data = before }, old)}" : $"変更前：{HistoryLabel(master with { Data = before }, old)}\n変更後：{HistoryLabel(master with { Data = after }, next)}";
                     stack.Children.Add(new Border { Background = Brush.Parse(old == null ? "#E7F5ED" : next == null ? "#FCECEE" : "#FFF4D6"), Padding = new Thickness(10), Child = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap } });
                 }
             }

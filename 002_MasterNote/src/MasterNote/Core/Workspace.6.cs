@@ -11,7 +11,7 @@ public sealed partial class Workspace
         var typeName=col.Type switch{"text"=>"文字列","decimal"=>"数値","longtext"=>"長文","flag"=>"フラグ","date"=>"日付","datetime"=>"日時","json"=>"JSON",_=>col.Type};
         return col.DisplayLabel+"\n型："+typeName+(col.Type is "text" or "decimal"?$"\n長さ・精度：{col.Size}":"")+(col.Type=="decimal"?$"\n小数桁数：{col.Scale}":"")+"\n必須："+(!col.Nullable?"はい":"いいえ")+"\n既定値："+(col.Default is null?"なし":DisplayCell(col.Default));
     }
-    private static void AppendMasterChanges(MasterNoteIntegrationSpike.Snapshot? baseline,MasterNoteIntegrationSpike.Snapshot? current,MasterNoteIntegrationSpike.Snapshot? draft,string[] keys,StringBuilder html,ref int detailNumber)
+    internal static void AppendMasterChanges(MasterNoteIntegrationSpike.Snapshot? baseline,MasterNoteIntegrationSpike.Snapshot? current,MasterNoteIntegrationSpike.Snapshot? draft,string[] keys,StringBuilder html,ref int detailNumber)
     {
         // Union keeps first-seen order: baseline columns first, then new ones.
         var columnIds=(baseline?.Columns.Select(x=>x.Id)??[]).Union(current?.Columns.Select(x=>x.Id)??[]).Union(draft?.Columns.Select(x=>x.Id)??[]).ToArray();
