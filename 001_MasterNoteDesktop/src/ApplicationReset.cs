@@ -5,8 +5,9 @@ public static class ApplicationReset
     public static void Clear(string applicationRoot)
     {
         // Every target is checked before anything moves, so a link or an outside path aborts with
-        // no folder changed.
-        string root=Path.GetFullPath(applicationRoot);
+        // no folder changed. The root loses a trailing separator, as AppContext.BaseDirectory has
+        // one, so that Ensure's prefix check holds.
+        string root=Path.TrimEndingDirectorySeparator(Path.GetFullPath(applicationRoot));
         if(!Directory.Exists(root)||new DirectoryInfo(root).Attributes.HasFlag(FileAttributes.ReparsePoint))throw new IOException("初期化するアプリフォルダを確認できません。");
         string[] targets=new[]{"data","user-data","output"}.Select(n=>Path.GetFullPath(Path.Combine(root,n))).Where(Directory.Exists).ToArray();
         foreach(var path in targets){if(new DirectoryInfo(path).Attributes.HasFlag(FileAttributes.ReparsePoint))throw new IOException("初期化対象がリンクです。");Ensure(root,path);}

@@ -39,7 +39,8 @@ public class DesktopTests
         foreach (var folder in new[] { "data/管理中", "user-data", "output/x" }) Directory.CreateDirectory(Path.Combine(root, folder));
         File.WriteAllText(Path.Combine(root, "user-data", "license.mnlicense"), "x");
         File.WriteAllText(Path.Combine(root, "MasterNote.exe"), "");
-        ApplicationReset.Clear(root);
+        // The app passes its base directory, which ends with a separator.
+        ApplicationReset.Clear(root + Path.DirectorySeparatorChar);
         Assert.Equal(["MasterNote.exe"], Directory.EnumerateFileSystemEntries(root).Select(Path.GetFileName));
     }
 
