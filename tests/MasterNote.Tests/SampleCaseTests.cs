@@ -138,13 +138,17 @@ public class SampleCaseTests
         var second = workspace.CreateCase("B", ["sample"]);
         EditName(workspace, first, "Aの値");
         EditName(workspace, second, "Bの値");
+        workspace.AddMaster(second, new Master("m2", "mn_items", ["c"], new Snapshot([new Column("c", "code", "text", 10)], []), new()));
         workspace.Confirm(workspace.Compare(first));
         var comparison = workspace.Compare(second);
-        var conflict = comparison.Masters.Single().Rows.Single();
+        var conflict = comparison.Masters.Single(m => m.MasterId == "sample").Rows.Single();
         Assert.Equal(["name"], conflict.Columns);
         Assert.Throws<InvalidDataException>(() => workspace.Confirm(comparison));
-        workspace.Confirm(comparison, new() { ["sample"] = new([], new() { [conflict.RowId] = conflict.Mine! }) });
-        Assert.Equal("Bの値", workspace.Read().Masters.Single().Data.Rows.Single().Values["name"].Raw);
+        // The conflict window returns one resolution per compared table, the added one included.
+        workspace.Confirm(comparison, new() { ["sample"] = new([], new() { [conflict.RowId] = conflict.Mine! }), ["m2"] = new([], []) });
+        var masters = workspace.Read().Masters;
+        Assert.Equal("Bの値", masters.Single(m => m.Id == "sample").Data.Rows.Single().Values["name"].Raw);
+        Assert.Contains(masters, m => m.Table == "mn_items");
     }
 
     [Fact]
@@ -163,11 +167,16 @@ public class SampleCaseTests
         var draft = workspace.Read().Cases.Single().Parts.Single().Draft;
         workspace.Edit(caseId, "sample", draft with { Rows = [.. draft.Rows, Row("r2", "002", new("default"))] });
         workspace.Confirm(workspace.Compare(caseId));
+        var open = workspace.CreateCase("開いたままの案件", ["sample"]);
         // The row that used the DB default must be in the export.
         Assert.Throws<InvalidDataException>(() => workspace.ObserveDbValues("sample", Utf8("code,name\r\n001,サンプル商品\r\n")));
-        workspace.ObserveDbValues("sample", Utf8("code,name\r\n001,サンプル商品\r\n002,01\r\n"));
-        var observed = workspace.Read().Masters.Single().Data.Rows.Single(r => r.Values["key"].Raw == "002");
-        Assert.Equal(new Cell("text", "01"), observed.Values["name"]);
+        // The export may hold that row alone; the row it omits stays, and both keep their ids.
+        workspace.ObserveDbValues("sample", Utf8("code,name\r\n002,01\r\n"));
+        // The case left open changed nothing, so its merge keeps the observed value.
+        workspace.Confirm(workspace.Compare(open));
+        var rows = workspace.Read().Masters.Single().Data.Rows;
+        Assert.Equal(["sample-1", "r2"], rows.Select(r => r.Id));
+        Assert.Equal(new Cell("text", "01"), rows[1].Values["name"]);
         Assert.Throws<InvalidDataException>(() => workspace.ObserveDbValues("sample", Utf8("code,name\r\n009,x\r\n")));
     }
 
@@ -196,10 +205,16 @@ public class SampleCaseTests
     public void DeploymentResultIsRecordedOnTheCase()
     {
         var workspace = Sample(out var caseId);
+        EditName(workspace, caseId, "変更後");
+        // The comparison dialog records the result before the merge, and the note keeps the
+        // comparison current.
+        var comparison = workspace.Compare(caseId);
         workspace.AddNote("applied", "山田", "本番へ反映しました", caseId);
         var note = workspace.Read().Notes!.Single();
         Assert.Equal(["applied", "山田", caseId], [note.Kind, note.Author, note.CaseId!]);
         Assert.Throws<InvalidDataException>(() => workspace.AddNote("applied", " ", "x", caseId));
         Assert.Throws<InvalidDataException>(() => workspace.AddNote("done", "山田", "x", caseId));
+        var revision = workspace.Confirm(comparison);
+        Assert.Equal(revision.Id, workspace.Read().Notes!.Single().RevisionId);
     }
 }

@@ -108,8 +108,8 @@ public sealed partial class Workspace
             CheckReceived();
             var c=state.Cases.Single(x=>x.Id==caseId);
             // One token is taken for the whole comparison and passed to every merge, so all
-            // results refer to the same state.
-            var token=Token(state);
+            // results refer to the same state. Notes are left out, as Confirm leaves them out.
+            var token=Token(state with{Notes=null});
             var comparisons=new List<MasterComparison>();
             foreach(var part in c.Parts)
             {var master=state.Masters.Single(m=>m.Id==part.MasterId);

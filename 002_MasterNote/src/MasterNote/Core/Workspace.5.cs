@@ -17,9 +17,9 @@ public sealed partial class Workspace
         // The history permission is required only once history exists.
         AllowEdit(); if (state.History.Length != 0) gate.RequireHistory();
         CheckReceived();
-        // The token is taken over the whole state, so any edit made after the comparison, in any
-        // case, forces a new comparison before confirming.
-        if (comparison.Token != Token(state)) throw new InvalidDataException("比較後に変更されています。再比較が必要です");
+        // The token is taken over the whole state but its notes, so any edit made after the
+        // comparison, in any case, forces a new comparison, while a deployment note does not.
+        if (comparison.Token != Token(state with { Notes = null })) throw new InvalidDataException("比較後に変更されています。再比較が必要です");
         var c = state.Cases.Single(x => x.Id == comparison.CaseId);
         if (c.Parts.Length == 0 && (c.AddedMasters ?? []).Length == 0)
             throw new InvalidDataException("確定するTBLがありません。");
@@ -27,8 +27,8 @@ public sealed partial class Workspace
         if (Compare(c.Id).Masters.Any(m => m.Stop != null && ((c.DeletedMasterIds ?? []).Contains(m.MasterId) ||
             (c.AddedMasters ?? []).Any(a => a.Id == m.MasterId))))
             throw new InvalidDataException("TBL追加・削除の競合を解決してください。");
-        // Resolutions may name only masters that have a part in this case.
-        if (resolutions is not null && resolutions.Keys.Any(k => !c.Parts.Any(p => p.MasterId == k)))
+        // Resolutions may only name masters that the case edits or adds, as ImportHandoff requires.
+        if (resolutions is not null && resolutions.Keys.Any(k => !c.Parts.Any(p => p.MasterId == k) && !(c.AddedMasters ?? []).Any(m => m.Id == k)))
             throw new InvalidDataException("案件外解決指定");
         var changes = new Dictionary<string, MasterNoteIntegrationSpike.Snapshot>();
         foreach (var p in c.Parts) {

@@ -261,15 +261,14 @@ public sealed partial class Workspace
             if (master.Data.Rows.Any(r => r.Values.Values.Any(v => v.Kind is "default" or "computed")
                 && !observed.ContainsKey(key(r))))
                 throw new InvalidDataException("DB既定値使用行の実値が不足しています");
+            // The observed rows take the local ids of the rows they match, and rows the export
+            // omits stay as they are.
             var masters = state.Masters.Select(m => m.Id != masterId ? m
-                : m with { Data = master.Data with { Rows = [.. rows] } }).ToArray();
-            // Each case's baseline for this master becomes the observed data, so case differences
-            // are measured against real DB values.
-            var cases = state.Cases.Select(c => c with
-            {
-                Parts = [.. c.Parts.Select(p => p.MasterId != masterId ? p
-                    : p with { Baseline = master.Data with { Rows = [.. rows] } })]
-            }).ToArray();
+                : m with { Data = Reimport.Apply(master.Data, rows, MergeKeys(master)) }).ToArray();
+            // Each case is replayed on the observed master, so case differences are measured
+            // against real DB values and its unchanged rows take them too.
+            var reconciled = masters.Single(m => m.Id == masterId);
+            var cases = state.Cases.Select(c => ReplayCase(c, reconciled)).ToArray();
             var revision = new Revision(Guid.NewGuid().ToString("N"),
                 state.History.LastOrDefault()?.Id, "DB実値照合",
                 Copy(state.Masters), Copy(masters), "observation", null, DateTimeOffset.UtcNow);
