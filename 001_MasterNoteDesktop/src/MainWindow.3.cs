@@ -92,9 +92,9 @@ public sealed partial class MainWindow : Window
                 if(editable && !c.Computed)
                 {
                     value.PropertyChanged += (_,e)=> { if(e.Property==TextBox.TextProperty) ChangeCell(row, c); };
-                    // Any mode change rebuilds the grid so the placeholders and flag content
-                    // follow the new kind.
-                    mode.SelectionChanged += modeChanged ??= (_,_) => RenderData(CaptureInput());
+                    // Any mode change marks the grid as edited and rebuilds it so the placeholders
+                    // and flag content follow the new kind.
+                    mode.SelectionChanged += modeChanged ??= (_,_) => { SetDirty(true); RenderData(CaptureInput()); };
                     var setNull = new MenuItem { Header="NULLにする" };
                     // This only changes the mode. The shared handler then re-renders.
                     setNull.Click += (_,_) => mode.SelectedIndex = 1;
@@ -144,13 +144,23 @@ public sealed partial class MainWindow : Window
         if (selected) selectedRows.Add(rowId); else selectedRows.Remove(rowId);
     }
     /// <summary>
-    /// CaptureInput and Apply read only the editors, so a flag's check box state is copied into
-    /// them: checked is Y or 1, unchecked N or 0, indeterminate NULL.
+    /// CaptureInput and Apply read only the editors. Text typed into a NULL or DB default cell
+    /// sets its mode to value, and a flag's check box state is copied into the editors: checked
+    /// is Y or 1, unchecked N or 0, indeterminate NULL.
     /// </summary>
     private void ChangeCell(Row row, Column column)
     {
         SetDirty(true);
-        if (column.Type != "flag" || !editors.TryGetValue((row.Id, column.Id), out var editor)) return;
+        if (!editors.TryGetValue((row.Id, column.Id), out var editor)) return;
+        if (column.Type != "flag")
+        {
+            if (editor.Mode.SelectedIndex == 0 || string.IsNullOrEmpty(editor.Value.Text)) return;
+            // The mode change redraws the grid, so the cell's new box takes the focus and the
+            // caret, and the next keystrokes go on into it.
+            editor.Mode.SelectedIndex = 0;
+            if (editors.TryGetValue((row.Id, column.Id), out var redrawn)) { redrawn.Value.Focus(); redrawn.Value.CaretIndex = redrawn.Value.Text?.Length ?? 0; }
+            return;
+        }
         var flag = table.GetLogicalDescendants().OfType<CheckBox>().Single(box => box.Name == "Flag" + row.Id + column.Id);
         if (flag.IsChecked is { } isChecked) editor.Value.Text = isChecked ? (column.FlagValues == "YN" ? "Y" : "1") : (column.FlagValues == "YN" ? "N" : "0");
         editor.Mode.SelectedIndex = flag.IsChecked is null ? 1 : 0;

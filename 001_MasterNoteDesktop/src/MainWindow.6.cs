@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
         await StopAutoSave();
         try
         {
-            await RunProcessing("案件の下書きを復旧しています…", () => Task.Run(() => recovered.Save(destination, false, false)));
+            await RunProcessing("案件の下書きを復旧しています…", () => Task.Run(() => recovered.Save(destination, recovered.Edition == Edition.Team, false)));
             var registeredTarget = catalog.Register(target.Id, target.Name, target.Database);
             workspace = recovered;
             currentSystem = registeredTarget;

@@ -62,8 +62,9 @@ public sealed partial class MainWindow : Window {
         unsaved = true; compared = null; status.Text = "JSON保存型を下書きへ反映しました。";
     }
     private async Task ShowComparison() {
-        // A comparison that 「競合を解決」 made for this case keeps its conflict choices.
-        if (compared is null || compared.CaseId != Case?.Id) Compare();
+        // A comparison that 「競合を解決」 made for this case keeps its conflict choices while a
+        // fresh comparison of the case gives the same token.
+        if (compared is null || compared.CaseId != Case?.Id || compared.Token != workspace.Compare(compared.CaseId).Token) Compare();
         var selected = Case!;
         var dialog = new Window { Title = "変更の比較 — " + selected.Name, Width = 1000, Height = 720, MinWidth = 700, MinHeight = 500 };
         var root = new DockPanel { Margin = new Thickness(20) };
