@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
     {
         // There is no auto-save without a file path or in the Free edition.
         if (file is null || workspace.Edition == Edition.Free) return;
-        autoSave = new AutoSave(workspace, file, workspace.Edition == Edition.Team, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(2));
+        autoSave = new AutoSave(workspace, file, workspace.Edition == Edition.Team, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(2), !unsaved);
         saveTimer.Start();
     }
 

@@ -79,10 +79,13 @@ public class StorageTests
     {
         var path = Path.Combine(TempFolder(), "master.mnpack");
         var workspace = Workspace.OpenSample("");
+        // Started on a workspace that matches its file, it has nothing to write.
+        await using var current = new AutoSave(workspace, path, false, TimeSpan.FromMilliseconds(10), TimeSpan.Zero, true);
         await using var autoSave = new AutoSave(workspace, path, false, TimeSpan.FromMilliseconds(10), TimeSpan.Zero);
         for (var i = 0; i < 200 && autoSave.LastResult != SaveResult.PermissionDenied; i++) await Task.Delay(10);
         Assert.Equal(SaveResult.PermissionDenied, autoSave.LastResult);
         Assert.Contains("無料版", autoSave.Error);
         Assert.False(File.Exists(path));
+        Assert.Equal(SaveResult.Unchanged, current.LastResult);
     }
 }

@@ -15,10 +15,13 @@ public sealed class AutoSave : IAsyncDisposable
     public SaveResult LastResult { get => lastResult; private set => lastResult = value; }
     public string? Error { get => error; private set => error = value; }
     public bool IsCurrentSaved => Volatile.Read(ref saved) == workspace.Checkpoint;
-    public AutoSave(Workspace workspace, string path, bool teamFile, TimeSpan interval, TimeSpan quietDelay)
+    public AutoSave(Workspace workspace, string path, bool teamFile, TimeSpan interval, TimeSpan quietDelay, bool currentSaved = false)
     {
         if (interval <= TimeSpan.Zero || quietDelay < TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(interval));
         this.workspace = workspace; this.path = path; this.teamFile = teamFile; quiet = quietDelay;
+        // A workspace that already matches its file starts saved, so the unchanged file is not
+        // written again.
+        if (currentSaved) saved = workspace.Checkpoint;
         // The loop starts inside the constructor, so every field it reads must already be set.
         loop = Run(interval);
     }
