@@ -33,6 +33,8 @@ public class OutputTests
         var plan = SqlPlanner.Full(Items(Row("r1", "1", "a`b")), Db.MySQL);
         Assert.Equal("CREATE TABLE `items` (`id` VARCHAR(10),`name` VARCHAR(50), PRIMARY KEY (`id`));", plan.BeforeDdl);
         Assert.Equal("START TRANSACTION;\nINSERT INTO `items` (`id`,`name`) VALUES ('1','a`b');\nCOMMIT;\n", plan.Dml);
+        // A physical type set for MySQL alone needs no Oracle length unit.
+        Assert.Equal("VARCHAR(50)", PhysicalSql.Type(Db.MySQL, Columns[1] with { Physical = new(MySQL: "VARCHAR", OracleLength: "") }));
         var folder = Path.Combine(Path.GetTempPath(), "mn-sql-" + Guid.NewGuid().ToString("N"));
         SqlPlanner.Export(folder, [plan]);
         Assert.Equal(["001_01_before_ddl.sql", "001_02_dml.sql", "manifest.json", "はじめに_出力ファイルの説明.txt"], Directory.GetFiles(folder).Select(Path.GetFileName).Order(StringComparer.Ordinal));
@@ -45,6 +47,13 @@ public class OutputTests
     [InlineData(Db.MySQL, " ")]
     public void TableNameTheDatabaseCannotTakeStopsGeneration(Db db, string table) =>
         Assert.Throws<InvalidDataException>(() => SqlPlanner.Full(Items(Row("r1", "1", "a")) with { Table = table }, db));
+
+    [Fact]
+    public void FlagValueChangeStopsChangeSql()
+    {
+        Snapshot Flags(string values, string raw) => new([Columns[0], new("f", "f", "flag", 1, FlagValues: values)], [new("r1", new() { ["id"] = new("text", "1"), ["f"] = new("flag", raw) })]);
+        Assert.Throws<InvalidDataException>(() => JsonSql.Generate(Db.MySQL, Flags("YN", "Y"), Flags("01", "1"), ["id"], new Dictionary<string, string>()));
+    }
 
     [Fact]
     public void DifferenceCsvListsAddedChangedAndRemovedRows()
@@ -61,10 +70,13 @@ public class OutputTests
         var html = new StringBuilder(); var detail = 0;
         Workspace.AppendMasterChanges(Items(Row("r1", "1", "a")).Data, Items(Row("r1", "1", "a")).Data, Items(Row("r1", "1", "<b>"), Row("r2", "2", null)).Data, ["id"], html, ref detail);
         Workspace.AppendMasterChanges(null, null, Items(Row("r9", "9", "x")).Data, ["id"], html, ref detail);
+        // A row of a new table that stores no value for a column shows a dash there.
+        Workspace.AppendMasterChanges(null, null, new Snapshot(Columns, [new("r8", new() { ["id"] = new("text", "8") })]), ["id"], html, ref detail);
         var text = html.ToString();
         Assert.Equal(2, detail);
         Assert.Contains("<td class=\"changed\">変更</td><td>name：a → &lt;b&gt;</td><td><a href=\"#record-detail-1\">", text);
         Assert.Contains("<td class=\"added\">追加</td>", text);
+        Assert.Contains("<td>8</td><td>—</td>", text);
         Assert.Contains("<details id=\"record-detail-2\">", text);
         Assert.Contains("<h3>追加レコード一覧（1件）</h3>", text);
         // The comparison details follow the closed record list instead of sitting inside it.

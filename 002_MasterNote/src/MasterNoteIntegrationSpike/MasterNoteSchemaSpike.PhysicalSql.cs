@@ -37,7 +37,7 @@ public static class PhysicalSql
             if (db is not Db.MySQL and not Db.PostgreSQL && !Has("CHAR", "VARCHAR2", "NCHAR", "NVARCHAR2") || db is Db.MySQL or Db.PostgreSQL && !Has("CHAR", "VARCHAR"))
                 throw new InvalidDataException("文字列の物理型とDBが不一致");
             var unit = c.Physical!.OracleLength;
-            if (unit is not "BYTE" and not "CHAR") throw new InvalidDataException("Oracle長さ単位不正");
+            if (db is not Db.MySQL and not Db.PostgreSQL && unit is not "BYTE" and not "CHAR") throw new InvalidDataException("Oracle長さ単位不正");
             // Oracle NCHAR and NVARCHAR2 lengths are always in characters, so the BYTE or CHAR
             // unit is added only to CHAR and VARCHAR2. For example, size 10 with CHAR gives
             // "VARCHAR2(10 CHAR)".

@@ -247,7 +247,7 @@ public sealed partial class Workspace
         var masters = state.Masters.Where(m => !(c.DeletedMasterIds ?? []).Contains(m.Id)).Select(m =>
         {
             var p = c.Parts.SingleOrDefault(p => p.MasterId == m.Id); if (p is null) return m;
-            return m with { Data = MergeData(m, p, Token(state)), JsonStorage = Maps(m, p, p.Draft) };
+            var merged = MergeData(m, p, Token(state)); return m with { Data = merged, JsonStorage = Maps(m, p, merged) };
         }).Concat(c.AddedMasters ?? []).ToArray();
         // The before side holds only masters this case touches, plus its imported baselines.
         // Deleted masters appear only before and added ones only after.

@@ -31,7 +31,7 @@ public sealed partial class Workspace
             var initialRecordNumber=0;
             foreach(var col in draft.Columns) html.Append("<th>").Append(HtmlText(col.DisplayLabel)).Append(keys.Contains(col.Id)?"（主キー）":"").Append("</th>");
             html.Append("</tr></thead><tbody>");
-            foreach(var row in draft.Rows){html.Append("<tr class=\"added\"><td>").Append(++initialRecordNumber).Append("</td>");foreach(var col in draft.Columns) html.Append("<td>").Append(HtmlText(DisplayCell(row.Values[col.Id]))).Append("</td>");html.Append("</tr>");}
+            foreach(var row in draft.Rows){html.Append("<tr class=\"added\"><td>").Append(++initialRecordNumber).Append("</td>");foreach(var col in draft.Columns) html.Append("<td>").Append(HtmlText(DisplayCell(row.Values.GetValueOrDefault(col.Id)))).Append("</td>");html.Append("</tr>");}
             html.Append("</tbody></table></div>");
             return;
         }
