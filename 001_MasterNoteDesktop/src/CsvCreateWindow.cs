@@ -91,7 +91,10 @@ namespace MasterNote.Desktop
                 foreach (Control control in new Control[] { cp932, tab, hasHeader, nullToken, read }) control.IsVisible = false;
                 AddColumn("column1");
                 var add = new Button { Content = "列を追加" };
-                add.Click += (_, _) => AddColumn("column" + (readers.Count + 1));
+                // The number counts every column added, so a removed column's name is not given
+                // again.
+                var added = 1;
+                add.Click += (_, _) => AddColumn("column" + ++added);
                 panel.Children.Add(add);
             }
             // The ScrollViewer is added last, so it fills the space left between the top panel and

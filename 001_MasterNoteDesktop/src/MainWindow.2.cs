@@ -155,6 +155,7 @@ public sealed partial class MainWindow : Window
         RefreshCase(selected.Id);
         if (currentSystem is not null)
             WriteManagement(catalog.ManagementPath(currentSystem));
+        status.Text = master.Table + "を案件の対象から外しました。正式マスタは変更していません。";
     }
     private async Task RenameCurrentCase()
     {
@@ -167,6 +168,7 @@ public sealed partial class MainWindow : Window
         RefreshCase(selected.Id);
         if (currentSystem is not null)
             WriteManagement(catalog.ManagementPath(currentSystem));
+        status.Text = "案件名を『" + name.Trim() + "』に変更しました。";
     }
     private async Task DiscardCurrentCase()
     {

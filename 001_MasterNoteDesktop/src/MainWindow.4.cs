@@ -370,7 +370,7 @@ public sealed partial class MainWindow : Window
             if (caseId is null) workspace.ExportCurrent(database, path);
             else workspace.ExportCase(caseId, database, path);
         }));
-        status.Text = Database + "向け変更SQLとファイル説明を出力しました：" + path;
+        status.Text = database + "向け変更SQLとファイル説明を出力しました：" + path;
         detail.Text = "出力先：" + path + "\n\n01：データ変更前の列定義\n02：データの追加・更新・削除\n03：データ変更後の列定義\n\n『はじめに_出力ファイルの説明.txt』に対象と実行順序を記載しています。DBへの反映は行っていません。";
     }
     private async Task Review()
