@@ -3,7 +3,7 @@ using MasterNoteDiffSpike;
 
 namespace MasterNoteConflictSpike;
 public record Conflict(string RowId, string Reason, string[] Columns, Row? Base, Row? Latest, Row? Mine);
-public record Result(System.Collections.Generic.List<Row> Rows, System.Collections.Generic.List<Conflict> Conflicts, string LatestVersion);
+public record Result(List<Row> Rows, List<Conflict> Conflicts, string LatestVersion);
 public static class Merge{
  /// <summary>
  /// Fresh Values dictionary, so editing merged never alters input rows.
@@ -14,7 +14,7 @@ public static class Merge{
   if(string.IsNullOrWhiteSpace(latestVersion))throw new InvalidDataException("最新版識別子不足");
   Diff.Compare(baseline,latest,cols,keys);Diff.Compare(baseline,mine,cols,keys);
   var b=baseline.ToDictionary(r=>r.Id);var a=latest.ToDictionary(r=>r.Id);var m=mine.ToDictionary(r=>r.Id);
-  var rows=new System.Collections.Generic.List<Row>();var conflicts=new System.Collections.Generic.List<Conflict>();
+  var rows=new List<Row>();var conflicts=new List<Conflict>();
   foreach(var id in b.Keys.Concat(a.Keys).Concat(m.Keys).Distinct(StringComparer.Ordinal)){
    b.TryGetValue(id,out var old);a.TryGetValue(id,out var theirs);m.TryGetValue(id,out var mineRow);Row? final=null;
    // Equal sides take latest; unchanged mine takes latest and unchanged latest takes mine, so a
@@ -24,7 +24,7 @@ public static class Merge{
    else if(Same(old,theirs,cols))final=mineRow;
    else if(old is null||theirs is null||mineRow is null)conflicts.Add(new(id,"追加同士／削除と変更",cols.ToArray(),old is null?null:Copy(old),theirs is null?null:Copy(theirs),mineRow is null?null:Copy(mineRow)));
    else{
-    var merged=Copy(theirs);var cs=new System.Collections.Generic.List<string>();
+    var merged=Copy(theirs);var cs=new List<string>();
     foreach(var c in cols){var ov=Diff.Signature(old.Values[c]);var tv=Diff.Signature(theirs.Values[c]);var nv=Diff.Signature(mineRow.Values[c]);
      // Mine is unchanged or equal to latest, and merged already holds latest's value.
      if(nv==ov||nv==tv)continue;
@@ -38,7 +38,7 @@ public static class Merge{
   }
   return new(rows,conflicts,latestVersion);
  }
- public static Row[] Finalize(Result result,System.Collections.Generic.Dictionary<string,Row?>resolutions,string confirmedLatestVersion,string[]cols,string[]keys){
+ public static Row[] Finalize(Result result,Dictionary<string,Row?>resolutions,string confirmedLatestVersion,string[]cols,string[]keys){
   // A newer latest version invalidates the comparison.
   if(confirmedLatestVersion!=result.LatestVersion)throw new InvalidDataException("最新版が更新されています。再比較が必要です");
   var ids=result.Conflicts.Select(c=>c.RowId).ToHashSet(StringComparer.Ordinal);
@@ -47,6 +47,6 @@ public static class Merge{
   var rows=result.Rows.Select(Copy).ToList();
   // A null resolution drops the row; otherwise it must keep the conflict's id.
   foreach(var c in result.Conflicts){var r=resolutions[c.RowId];if(r is not null){if(r.Id!=c.RowId)throw new InvalidDataException("解決行ID不一致");rows.Add(Copy(r));}}
-  Diff.Compare(System.Array.Empty<Row>(),rows,cols,keys);return rows.ToArray();
+  Diff.Compare(Array.Empty<Row>(),rows,cols,keys);return rows.ToArray();
  }
 }

@@ -28,15 +28,15 @@ public static class Merge
         // mine.
         foreach(var id in b.Keys.Concat(l.Keys).Concat(m.Keys).Distinct())
         {
-            b.TryGetValue(id,out var x);l.TryGetValue(id,out var y);m.TryGetValue(id,out var z);
+            b.TryGetValue(id,out var baseColumn);l.TryGetValue(id,out var latestColumn);m.TryGetValue(id,out var mineColumn);
             // Deleting a column on one side while the other side changed its data is a conflict,
             // even if the definition is unchanged.
-            if(x!=null && ((y==null && z!=null && DataChanged(baseline,mine,id))||(z==null && y!=null && DataChanged(baseline,latest,id)))) {conflicts.Add(new(id,"列削除とデータ変更",x,y,z));continue;}
+            if(baseColumn!=null && ((latestColumn==null && mineColumn!=null && DataChanged(baseline,mine,id))||(mineColumn==null && latestColumn!=null && DataChanged(baseline,latest,id)))) {conflicts.Add(new(id,"列削除とデータ変更",baseColumn,latestColumn,mineColumn));continue;}
             Column? chosen;
             // Three-way rule, with null meaning deleted or absent: both sides agree, or mine left
             // the baseline unchanged, so latest wins; only latest left it unchanged, so mine wins;
             // otherwise it is a conflict.
-            if(y==z)chosen=y;else if(x==z)chosen=y;else if(x==y)chosen=z;else {conflicts.Add(new(id,"同一列の異なる定義変更／削除と変更",x,y,z));continue;}
+            if(latestColumn==mineColumn)chosen=latestColumn;else if(baseColumn==mineColumn)chosen=latestColumn;else if(baseColumn==latestColumn)chosen=mineColumn;else {conflicts.Add(new(id,"同一列の異なる定義変更／削除と変更",baseColumn,latestColumn,mineColumn));continue;}
             if(chosen!=null)final.Add(chosen);
         }
         return new Result(final.ToArray(),conflicts,baseline.Columns.ToArray(),version);
