@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace MasterNote.Core;
 
-/// <summary>「JSON比較・差分表示準備」のピュア実装。
+/// <summary>JSON比較と差分表示の準備を行う。
 /// 差分は正規化シグネチャと構造的等値に限定する。</summary>
 public static class JsonDifference
 {
@@ -29,7 +29,7 @@ public static class JsonDifference
             throw new InvalidDataException("JSON差分表示上限");
         }
 
-        // 受け入れ基準「正規化差分が一致すれば差分なし」: 空白・改行・非ASCIIエスケープ・キー順の
+        // 正規化した値が一致すれば差分なし: 空白・改行・非ASCIIエスケープ・キー順の
         // 違いだけのスカラー値は、JSONとして等価なのでスカラー差分として報告しない。数値トークン、
         // 前後空白付き文字列、null/false/0 などは正規化でも保持するため差分として扱う。
         if (old is { } o && current is { } c && Diff.Signature(new("json", o.GetRawText())) == Diff.Signature(new("json", c.GetRawText())))
@@ -39,11 +39,11 @@ public static class JsonDifference
 
         if (old is { ValueKind: JsonValueKind.Object } && current is { ValueKind: JsonValueKind.Object })
         {
-            var ob = old.Value.EnumerateObject().ToDictionary(p => p.Name, p => p.Value);
-            var ov = current.Value.EnumerateObject().ToDictionary(p => p.Name, p => p.Value);
-            foreach (var key in ob.Keys.Union(ov.Keys).Order(StringComparer.Ordinal))
+            var oldObject = old.Value.EnumerateObject().ToDictionary(p => p.Name, p => p.Value);
+            var newObject = current.Value.EnumerateObject().ToDictionary(p => p.Name, p => p.Value);
+            foreach (var key in oldObject.Keys.Union(newObject.Keys).Order(StringComparer.Ordinal))
             {
-                Walk(ob.TryGetValue(key, out var oldValue) ? oldValue : null, ov.TryGetValue(key, out var n) ? n : null, path + "/" + Escape(key), result);
+                Walk(oldObject.TryGetValue(key, out var oldValue) ? oldValue : null, newObject.TryGetValue(key, out var newValue) ? newValue : null, path + "/" + Escape(key), result);
             }
             return;
         }
@@ -65,8 +65,8 @@ public static class JsonDifference
         // null.
         result.Add(new(
             path,
-            old is { } raw0 ? raw0.GetRawText() : null,
-            current is { } raw1 ? raw1.GetRawText() : null));
+            old is { } oldRaw ? oldRaw.GetRawText() : null,
+            current is { } newRaw ? newRaw.GetRawText() : null));
     }
 
     /// <summary>

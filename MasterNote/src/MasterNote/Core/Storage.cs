@@ -100,12 +100,12 @@ static class Storage{
 
         raw.Write(buffer,0,count);
       }
-      byte[] raw2=raw.ToArray();
-      using(var outer=JsonDocument.Parse(raw2))
+      byte[] envelopeJson=raw.ToArray();
+      using(var outer=JsonDocument.Parse(envelopeJson))
       {
         Unique(outer.RootElement);
       }
-      var envelope=JsonSerializer.Deserialize<Envelope>(raw2,Workspace.Options)
+      var envelope=JsonSerializer.Deserialize<Envelope>(envelopeJson,Workspace.Options)
         ?? throw new InvalidDataException("管理情報不足");
       if(envelope.Format!=1)
       {
@@ -152,13 +152,13 @@ static class Storage{
       throw new IOException("保存先が更新・削除されています。再読込または別名保存が必要です");
     }
 
-    byte[] state2=JsonSerializer.SerializeToUtf8Bytes(state,Workspace.Options);
-    if(state2.Length>Limit)
+    byte[] payload=JsonSerializer.SerializeToUtf8Bytes(state,Workspace.Options);
+    if(payload.Length>Limit)
     {
       throw new InvalidDataException("管理ファイルサイズ上限");
     }
 
-    byte[] envelope=JsonSerializer.SerializeToUtf8Bytes(new Envelope(1,Convert.ToBase64String(state2),BytesToken(state2)),Workspace.Options);
+    byte[] envelope=JsonSerializer.SerializeToUtf8Bytes(new Envelope(1,Convert.ToBase64String(payload),BytesToken(payload)),Workspace.Options);
     string temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
     string? backup=null;
     bool committed=false;

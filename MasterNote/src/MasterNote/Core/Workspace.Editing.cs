@@ -2,8 +2,6 @@ namespace MasterNote.Core;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Snapshot=MasterNoteIntegrationSpike.Snapshot;
-using JdiffSchema=MasterNoteSchemaSpike;
-using JdiffDiff=MasterNoteDiffSpike;
 
 public sealed partial class Workspace
 {
@@ -28,7 +26,7 @@ public sealed partial class Workspace
                 {var src=added.Data.Rows.SingleOrDefault(r=>r.Id==row.Id);
                     // Existing rows must keep the same value signature in every generated column;
                     // any change is rejected as a read-only edit.
-                    if(src is not null && JdiffDiff.Diff.Signature(src.Values[col.Id])!=JdiffDiff.Diff.Signature(row.Values[col.Id]))throw new InvalidDataException("既存計算生成列は閲覧専用です。");
+                    if(src is not null && MasterNoteDiffSpike.Diff.Signature(src.Values[col.Id])!=MasterNoteDiffSpike.Diff.Signature(row.Values[col.Id]))throw new InvalidDataException("既存計算生成列は閲覧専用です。");
                     // New rows may only leave a generated column as "computed" (pending) or
                     // "null".
                     if(src is null && row.Values[col.Id].Kind is not "computed" and not "null")throw new InvalidDataException("計算結果待ちを指定してください。");}}
@@ -47,7 +45,7 @@ public sealed partial class Workspace
                 {if(!col.SamePhysicalDefinition(value.Columns.SingleOrDefault(d=>d.Id==col.Id)))throw new InvalidDataException("既存計算生成列の定義は変更できません");
                     foreach(var row in value.Rows)
                     {var src=oldTopMaster.Data.Rows.SingleOrDefault(r=>r.Id==row.Id);
-                        if(src is not null && JdiffDiff.Diff.Signature(src.Values[col.Id])!=JdiffDiff.Diff.Signature(row.Values[col.Id]))throw new InvalidDataException("既存計算生成列は閲覧専用です");
+                        if(src is not null && MasterNoteDiffSpike.Diff.Signature(src.Values[col.Id])!=MasterNoteDiffSpike.Diff.Signature(row.Values[col.Id]))throw new InvalidDataException("既存計算生成列は閲覧専用です");
                         if(src is null && row.Values[col.Id].Kind is not "computed" and not "null")throw new InvalidDataException("新規行の計算生成列には計算結果待ちを指定してください");}}}
             state=state with{Cases=[.. state.Cases.Select(c=>c.Id!=caseId ? c : c with{Parts=[.. c.Parts.Select(p=>p.MasterId==masterId ? p with{Draft=value} : p)]})]};
         }
@@ -101,7 +99,7 @@ public sealed partial class Workspace
     /// Rows are keyed by id, so duplicate row ids throw here.
     /// </summary>
     static MasterNoteSchemaConflictSpike.Snapshot Schema(Snapshot s)=>new(s.Columns,s.Rows.ToDictionary(r=>r.Id,r=>MasterNoteIntegrationSpike.Pipeline.SchemaValues(s,r)));
-    public Comparison Compare(string caseId,Dictionary<string,Dictionary<string,JdiffSchema.Column>>? columns=null)
+    public Comparison Compare(string caseId,Dictionary<string,Dictionary<string,MasterNoteSchemaSpike.Column>>? columns=null)
     {
         lock(sync)
         {

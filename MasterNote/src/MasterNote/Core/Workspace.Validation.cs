@@ -6,7 +6,7 @@ using MasterNoteIntegrationSpike;
 
 namespace MasterNote.Core;
 
-/// <summary>Local file-based M1 workspace.</summary>
+/// <summary>Local file-based workspace.</summary>
 public sealed partial class Workspace
 {
     public WorkspaceDocument Read()
@@ -141,8 +141,8 @@ public sealed partial class Workspace
         // Both bounds are inclusive.
         if (d.BackupGenerations is < 1 or > 100)
             throw new InvalidDataException("バックアップ世代数は1〜100を指定してください");
-        // 管理者が初期化時に選んだ物理環境規約と、その M1 物理型指定を復元後にも固定する。
-        if (d.SystemName is not null && string.IsNullOrWhiteSpace(d.SystemName) || d.Database is { } spikeDb && !Enum.IsDefined(spikeDb))
+        // 管理者が初期化時に選んだ物理環境規約と、その物理型指定を復元後にも固定する。
+        if (d.SystemName is not null && string.IsNullOrWhiteSpace(d.SystemName) || d.Database is { } database && !Enum.IsDefined(database))
             throw new InvalidDataException("システム設定不正");
         if (d.Purpose is not ("workspace" or "handoff")) throw new InvalidDataException("管理ファイル用途不正");
         if (d.Receipts is not null)

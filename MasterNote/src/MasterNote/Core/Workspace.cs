@@ -133,15 +133,15 @@ public sealed partial class Workspace
             var definition = CaseMasters(caseId).Single(m => m.Id == masterId);
             // When the master is not yet in the case, the reimport starts from the definition's
             // data.
-            var base_ = changeCase.Parts.SingleOrDefault(p => p.MasterId == masterId)?.Draft
+            var baseData = changeCase.Parts.SingleOrDefault(p => p.MasterId == masterId)?.Draft
                 ?? definition.Data;
             // Precedence: an explicit argument first, then settings added in the case, then the
             // workspace setting.
             var settings = inputSettings ?? changeCase.AddedCsvInputs?.GetValueOrDefault(masterId)
                 ?? state.CsvInputs?.GetValueOrDefault(masterId)
                 ?? throw new InvalidDataException("CSV取込設定がありません");
-            settings = CsvInput.ForColumns(settings, base_);
-            var current = WorkingData(definition, base_);
+            settings = CsvInput.ForColumns(settings, baseData);
+            var current = WorkingData(definition, baseData);
             // The rows are read in working form and converted back to physical form before
             // editing.
             var rows = CsvInput.Read(current, bytes, MergeKeys(definition), settings);
