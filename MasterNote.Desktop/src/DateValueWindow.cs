@@ -33,8 +33,8 @@ public sealed class DateValueWindow : Window
             content.Children.Add(time);
         }
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        var apply_button = new Button { Name = "ApplyDate", Content = "反映" };
-        apply_button.Click += (_, _) =>
+        var applyButton = new Button { Name = "ApplyDate", Content = "反映" };
+        applyButton.Click += (_, _) =>
         {
             try
             {
@@ -55,14 +55,14 @@ public sealed class DateValueWindow : Window
             }
             catch (Exception error) { UserNotifications.Show(this, "入力を確認してください", error.Message, true); }
         };
-        var null_button = new Button { Content = "NULLにする" };
+        var nullButton = new Button { Content = "NULLにする" };
         // Passes null rather than an empty string, so the cell becomes NULL.
-        null_button.Click += (_, _) => { apply(null); Close(); };
-        var cancel_button = new Button { Content = "取消" };
-        cancel_button.Click += (_, _) => Close();
-        row.Children.Add(apply_button);
-        row.Children.Add(null_button);
-        row.Children.Add(cancel_button);
+        nullButton.Click += (_, _) => { apply(null); Close(); };
+        var cancelButton = new Button { Content = "取消" };
+        cancelButton.Click += (_, _) => Close();
+        row.Children.Add(applyButton);
+        row.Children.Add(nullButton);
+        row.Children.Add(cancelButton);
         content.Children.Add(row);
         Content = content;
     }

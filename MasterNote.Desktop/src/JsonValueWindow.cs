@@ -10,9 +10,9 @@ public sealed class JsonValueWindow : Window {
   var panel=new DockPanel{ Margin=new(20)}; var bar=new StackPanel{ Orientation=Orientation.Horizontal, Spacing=10, Margin=new(0,12,0,0)};
    // If a capture throws (empty or duplicate name, bad number), the dialog stays open and nothing
    // is applied. A top-level JSON null is sent as the text "null", not as SQL NULL.
-   var apply_button=new Button{ Name="ApplyJson", Content="反映"}; apply_button.Click += (_,_)=>{ try{Capture();apply(draft?.ToJsonString()??"null");Close();}catch(Exception ex){UserNotifications.Show(this,"入力を確認してください",ex.Message,true);} };
-   var null_button=new Button{ Content="SQLのNULLにする"}; null_button.Click += (_,_)=>{ apply(null); Close(); }; var cancel=new Button{Content="取消"}; cancel.Click+=(_,_)=>Close();
-   bar.Children.Add(apply_button); bar.Children.Add(null_button); bar.Children.Add(cancel); DockPanel.SetDock(bar,Dock.Bottom); panel.Children.Add(bar);
+   var applyButton=new Button{ Name="ApplyJson", Content="反映"}; applyButton.Click += (_,_)=>{ try{Capture();apply(draft?.ToJsonString()??"null");Close();}catch(Exception ex){UserNotifications.Show(this,"入力を確認してください",ex.Message,true);} };
+   var nullButton=new Button{ Content="SQLのNULLにする"}; nullButton.Click += (_,_)=>{ apply(null); Close(); }; var cancel=new Button{Content="取消"}; cancel.Click+=(_,_)=>Close();
+   bar.Children.Add(applyButton); bar.Children.Add(nullButton); bar.Children.Add(cancel); DockPanel.SetDock(bar,Dock.Bottom); panel.Children.Add(bar);
   panel.Children.Add(new ScrollViewer{ Content=fields, HorizontalScrollBarVisibility=Avalonia.Controls.Primitives.ScrollBarVisibility.Auto}); Content=panel; Render();
  }
  /// <summary>
@@ -42,14 +42,14 @@ public sealed class JsonValueWindow : Window {
     // The row's captures include the child's, so a removed row never writes back into the object.
     var rowCapture=capture.Skip(childCapture).ToArray(); var remove=new Button{Content="削除",VerticalAlignment=VerticalAlignment.Top,Margin=new(8,0,0,0)}; remove.Click+=(_,_)=>{obj.Remove(key);foreach(var f in rowCapture)capture.Remove(f);panel.Children.Remove(row);};
     Grid.SetColumn(remove,2);row.Children.Add(remove);panel.Children.Add(row); }
-   var add=new Button{ Content="項目を追加"}; add.Click += (_,_)=>{try{Capture();var name="item";for(var i=1;obj.ContainsKey(name);i++)name="item"+i;obj[name]=(JsonNode)"";Render();}catch(Exception ex){UserNotifications.Show(this,"入力を確認してください",ex.Message,true);}};panel.Children.Add(add); }
+   var add=new Button{ Content="項目を追加"}; add.Click += (_,_)=>{try{Capture();var name="item";for(var i=1;obj.ContainsKey(name);i++)name="item"+i;obj[name]="";Render();}catch(Exception ex){UserNotifications.Show(this,"入力を確認してください",ex.Message,true);}};panel.Children.Add(add); }
   else if(node is JsonArray array){ var positions=Enumerable.Range(0,array.Count).Select(i=>new[]{i}).ToArray();
    for(var i=0;i<array.Count;i++){ var index=positions[i]; var row=new Grid{ColumnDefinitions=new("90,*")}; row.Children.Add(new TextBlock{Text="要素 "+(i+1),VerticalAlignment=VerticalAlignment.Center}); var childCapture=capture.Count; var child=Editor("要素 "+(i+1),array[i]!,value=>array[index[0]]=value); Grid.SetColumn(child,1); row.Children.Add(child); panel.Children.Add(row); var rowCapture=capture.Skip(childCapture).ToArray();
     var remove=new Button{Content="この要素を削除"}; remove.Click+=(_,_)=>{ var deleted=index[0]; array.RemoveAt(deleted); foreach(var p in positions)if(p[0]>deleted)p[0]--; foreach(var f in rowCapture)capture.Remove(f); panel.Children.Remove(row); panel.Children.Remove(remove);
      foreach(var grid in panel.Children.OfType<Grid>()) if(grid.Children[0] is TextBlock t) t.Text="要素 "+(panel.Children.OfType<Grid>().ToList().IndexOf(grid)+1); }; panel.Children.Add(remove);}
    var add=new Button{Content="要素を追加"}; add.Click+=(_,_)=>{try{Capture();array.Add("");Render();}catch(Exception ex){UserNotifications.Show(this,"入力を確認してください",ex.Message,true);}};panel.Children.Add(add); }
-  else if(kind==2){var box=new CheckBox{Content="true",IsChecked=node.GetValue<bool>()};panel.Children.Add(box);capture.Add(()=>set((JsonNode)JsonValue.Create(box.IsChecked==true)!));}
-  else if(kind!=3){var input=new TextBox{ Name="JsonItemValue",Text=kind==0?node.GetValue<string>():node.ToJsonString(),AcceptsReturn=kind==0,TextWrapping=Avalonia.Media.TextWrapping.Wrap};panel.Children.Add(input);capture.Add(()=>{if(kind==0)set((JsonNode)JsonValue.Create(input.Text??"")!);else{var parsed=JsonNode.Parse(input.Text??"")!;if(parsed is not JsonValue||parsed.ToJsonString().StartsWith('"')||parsed.ToJsonString()=="true"||parsed.ToJsonString()=="false")throw new InvalidDataException("数値を入力してください。");set(parsed);}});}
+  else if(kind==2){var box=new CheckBox{Content="true",IsChecked=node.GetValue<bool>()};panel.Children.Add(box);capture.Add(()=>set(JsonValue.Create(box.IsChecked==true)!));}
+  else if(kind!=3){var input=new TextBox{ Name="JsonItemValue",Text=kind==0?node.GetValue<string>():node.ToJsonString(),AcceptsReturn=kind==0,TextWrapping=Avalonia.Media.TextWrapping.Wrap};panel.Children.Add(input);capture.Add(()=>{if(kind==0)set(JsonValue.Create(input.Text??"")!);else{var parsed=JsonNode.Parse(input.Text??"")!;if(parsed is not JsonValue||parsed.ToJsonString().StartsWith('"')||parsed.ToJsonString()=="true"||parsed.ToJsonString()=="false")throw new InvalidDataException("数値を入力してください。");set(parsed);}});}
   // Scalars put the type box and the value side by side, while objects and arrays get a
   // collapsible section.
   if(node is not JsonObject and not JsonArray){ var inline=new Grid{ColumnDefinitions=new("100,*"),MinWidth=280};var controls=panel.Children.ToArray();panel.Children.Clear();for(var i=0;i<controls.Length;i++){Grid.SetColumn(controls[i],i==0?0:1);controls[i].Margin=new(i==0?0:8,0,0,0);inline.Children.Add(controls[i]);}type.HorizontalAlignment=HorizontalAlignment.Stretch;return inline;}

@@ -64,7 +64,7 @@ string OutputFile(string subject,string role,string name)
 {var folder=catalog.NewOutput(currentSystem!,subject,role);
 Directory.CreateDirectory(folder);
 return Path.Combine(folder,name);}
-void key(object? s,SelectionChangedEventArgs e)
+void ExplorerSelectionChanged(object? s,SelectionChangedEventArgs e)
 {if(rebuildingExplorer)return;
 if(explorer.SelectedItem is not TreeViewItem{Tag:ValueTuple<int,string?>{} choice})return;
 cases.SelectedIndex=choice.Item1;
@@ -73,9 +73,9 @@ cases.SelectedIndex=choice.Item1;
 if(cases.SelectedIndex!=choice.Item1)return;
 if(choice.Item2 is {} masterId)
 masters.SelectedIndex=Array.FindIndex(masterChoices,m=>m.Id==masterId);}
-void master(object? s,SelectionChangedEventArgs e)=>SwitchSelection();
-void choice(object? s,SelectionChangedEventArgs e)=>SwitchSelection();
-void close(object? sender,WindowClosingEventArgs e)
+void MasterSelectionChanged(object? s,SelectionChangedEventArgs e)=>SwitchSelection();
+void CaseSelectionChanged(object? s,SelectionChangedEventArgs e)=>SwitchSelection();
+void WindowClosing(object? sender,WindowClosingEventArgs e)
 {if(isProcessing){e.Cancel=true;return;}
 // In the Free edition with no system, closing is held back until the user confirms;
 // freeClosePrompt keeps repeated close attempts from opening a second prompt.
@@ -83,12 +83,12 @@ if(workspace.Edition==Edition.Free&&currentSystem is null&&(dirty||unsaved)){if(
 // Any failure here cancels the close so unsaved work stays open. Pending edits are applied before
 // the management file is written.
 try{if(currentSystem is not null){if(dirty)Apply();if(unsaved)WriteManagement(catalog.ManagementPath(currentSystem));RememberSelection();}else if(dirty||unsaved)throw new InvalidDataException("未保存の変更があります。先にシステムとして保存してください。");}catch(Exception ex){e.Cancel=true;Error(ex);}}
-void saved(object? sender,EventArgs e)
+void SaveTimerTick(object? sender,EventArgs e)
 {if(autoSave is null)return;
 // unsaved is cleared only when the current state is reported saved.
 if(autoSave.IsCurrentSaved){unsaved=false;if(!dirty)status.Text="自動保存済み："+file;}else if(autoSave.LastResult is SaveResult.PermissionDenied or SaveResult.Failed)status.Text="自動保存を停止しています："+autoSave.Error;}
-async void closed(object? sender,EventArgs e)=>await StopAutoSave();
-async void system(object? sender,SelectionChangedEventArgs e)=>await SwitchSystem();
+async void WindowClosed(object? sender,EventArgs e)=>await StopAutoSave();
+async void SystemSelectionChanged(object? sender,SelectionChangedEventArgs e)=>await SwitchSystem();
 bool IsSelected(RegisteredSystem x)=>x.Id==catalog.Navigation().LastSystemId;
 /// <summary>
 /// When a cell has no Raw value, its Kind is shown instead.

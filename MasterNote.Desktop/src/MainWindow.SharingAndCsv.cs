@@ -26,8 +26,8 @@ public sealed partial class MainWindow : Window
     Snapshot CaptureInput() { var data=rendered??throw new InvalidDataException("テーブルを選択してください。"); return data with { Rows=data.Rows.Select(row=>row with { Values=data.Columns.ToDictionary(col=>col.Id,col=>col.Computed||!editors.ContainsKey((row.Id,col.Id))?row.Values[col.Id]:editors[(row.Id,col.Id)].Mode.SelectedIndex switch { 1=>new Cell("null",null), 2=>new Cell("default",null), _=>new Cell(col.Type=="decimal"?"number":col.Type,editors[(row.Id,col.Id)].Value.Text??"") }) }).ToArray() }; }
 
     async Task Pull() { RequireClean(); var source=await PickOpen("最新版の正式共有ファイルを選択"); if(source==null)return; workspace.Pull(source); unsaved=true; Refresh(); status.Text="最新版を取り込みました。作業中案件は保持しています。"; }
-    async Task Shared() { RequireClean(); await Task.CompletedTask; var out2=OutputFile("正式マスタ","共有","shared.mnpack"); workspace.SaveShared(out2); status.Text="正式共有ファイルを保存しました："+out2; }
-    async Task Handoff() { RequireClean(); var change=Case??throw new InvalidDataException("案件を選択してください"); await Task.CompletedTask; var out2=OutputFile(change.Name,"案件引継ぎ","handoff.mnpack"); workspace.ExportHandoff(change.Id,out2); status.Text="案件を引継ぎ出力しました："+out2; }
+    async Task Shared() { RequireClean(); await Task.CompletedTask; var path=OutputFile("正式マスタ","共有","shared.mnpack"); workspace.SaveShared(path); status.Text="正式共有ファイルを保存しました："+path; }
+    async Task Handoff() { RequireClean(); var change=Case??throw new InvalidDataException("案件を選択してください"); await Task.CompletedTask; var path=OutputFile(change.Name,"案件引継ぎ","handoff.mnpack"); workspace.ExportHandoff(change.Id,path); status.Text="案件を引継ぎ出力しました："+path; }
     /// <summary>
     /// Only tables already in the official master are accepted. The stored comparison is cleared
     /// because observed DB values can change it.

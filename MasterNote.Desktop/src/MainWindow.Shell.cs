@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
     {
         var root = new DockPanel { Margin = new Thickness(12) };
 
-        // ① top bar. System management buttons moved to the left column (#213 item 13).
+        // Top bar. System management buttons are in the left column.
         var title = new Border { Background = Brush.Parse("#193750"), CornerRadius = new CornerRadius(12), Padding = new Thickness(20, 14), Margin = new Thickness(0, 0, 0, 14) };
         title.Child = new TextBlock { Text = "Master Note  /  システムのマスタ管理", Foreground = Brushes.White, FontSize = 24, FontWeight = FontWeight.Bold };
 
@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
         DockPanel.SetDock(title, Dock.Top);
         root.Children.Add(title);
 
-        // ② left column: system level group, then case level group.
+        // Left column: system level group, then case level group.
         var navigation = new StackPanel { Spacing = 12, Width = 280 };
         void Section(string title) => navigation.Children.Add(new TextBlock { Text = title, FontWeight = FontWeight.Bold });
 
@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
             ItemsSource = new[]
             {
                 // Each page now carries a scroll, so the side panel scrolls
-                // as a whole instead of hiding the lower levels (issue #222).
+                // as a whole instead of hiding the lower levels.
                 new TabItem { Header = "システム", FontSize = 14, Content = new ScrollViewer { Content = navigation } },
                 new TabItem { Header = "履歴", FontSize = 14, Content = new ScrollViewer { Content = historyItems } },
                 new TabItem { Header = "設定", FontSize = 14, Content = new ScrollViewer { Content = systemPanel } },
@@ -149,11 +149,11 @@ public sealed partial class MainWindow : Window
         main.Children.Add(actions);
         // The grid is inside a ScrollViewer so a large table — like system
         // logs — scrolls both ways instead of spilling past the window edge
-        // (issue #191). Its content still stretches to the viewport.
+        // Its content still stretches to the viewport.
         detail.Background = Brushes.White;
         detail.Margin = new Thickness(0, 12, 0, 0);
         // The operation log collapses like the context guide, so the record grid
-        // keeps the vertical space; one click shows the concrete path (#199).
+        // keeps the vertical space; one click shows the concrete path.
         var log = new Expander
         {
             Header = "操作ログ",
