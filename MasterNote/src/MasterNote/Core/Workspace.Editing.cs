@@ -77,9 +77,9 @@ public sealed partial class Workspace
             AllowEdit();
             // Rejects integer values cast to the enum that name no member.
             if(!Enum.IsDefined(db))throw new InvalidDataException("不明DB");
-            var ch=state.Cases.Single(c=>c.Id==caseId);
-            if((ch.DeletedMasterIds??[]).Contains(masterId))throw new InvalidDataException("削除予定TBLは編集できません。");
-            var added=(ch.AddedMasters??[]).SingleOrDefault(m=>m.Id==masterId);
+            var changeCase=state.Cases.Single(c=>c.Id==caseId);
+            if((changeCase.DeletedMasterIds??[]).Contains(masterId))throw new InvalidDataException("削除予定TBLは編集できません。");
+            var added=(changeCase.AddedMasters??[]).SingleOrDefault(m=>m.Id==masterId);
             if(added is not null)
             {if(mapping.Keys.Any(k=>!added.Data.Columns.Any(col=>col.Id==k && col.Type=="json")))throw new InvalidDataException("不明JSON列");
                 // The result is discarded; this runs before any state change, so whatever it
@@ -88,11 +88,11 @@ public sealed partial class Workspace
                 var addedMaps=Copy(added.JsonStorage);addedMaps[db]=Copy(mapping);
                 var next=state with{Cases=[.. state.Cases.Select(x=>x.Id==caseId ? x with{AddedMasters=[.. x.AddedMasters.Select(m=>m.Id==masterId ? m with{JsonStorage=addedMaps} : m)]} : x)]};Validate(next);state=next;return;
             }
-            var part=ch.Parts.Single(p=>p.MasterId==masterId);
+            var part=changeCase.Parts.Single(p=>p.MasterId==masterId);
             if(mapping.Keys.Any(k=>!part.Draft.Columns.Any(d=>d.Id==k && d.Type=="json")))throw new InvalidDataException("不明JSON列");
             foreach(var col in part.Draft.Columns.Where(c=>c.Type=="json"))MasterNoteIntegrationSpike.JsonSql.Type(db,col,mapping);
             var maps=Copy(part.JsonStorage ?? new Dictionary<MasterNoteSqlSpike.Db,Dictionary<string,string>>());maps[db]=Copy(mapping);
-            state=state with{Cases=[.. state.Cases.Select(x=>x.Id!=ch.Id ? x : x with{Parts=[.. x.Parts.Select(p=>p.MasterId!=masterId ? p : p with{JsonStorage=maps})]})]};
+            state=state with{Cases=[.. state.Cases.Select(x=>x.Id!=changeCase.Id ? x : x with{Parts=[.. x.Parts.Select(p=>p.MasterId!=masterId ? p : p with{JsonStorage=maps})]})]};
         }
     }
     /// <summary>

@@ -63,10 +63,10 @@ public sealed partial class Workspace
                 // Labels prefer the draft, then current, then baseline. The id came from their
                 // union, so the baseline fallback finds it.
                 var col=draft?.Columns.SingleOrDefault(x=>x.Id==id)??current?.Columns.SingleOrDefault(x=>x.Id==id)??baseline!.Columns.Single(x=>x.Id==id);
-                var to=b?.Values.GetValueOrDefault(id); var add=m?.Values.GetValueOrDefault(id); var send=d?.Values.GetValueOrDefault(id);
-                html.Append("<tr><th>").Append(HtmlText(col.DisplayLabel)).Append("</th><td>").Append(HtmlText(DisplayCell(to))).Append("</td>");
-                AppendComparisonCell(to is null?null:DisplayCell(to),add is null?null:DisplayCell(add),to is null?null:MasterNoteDiffSpike.Diff.Signature(to),add is null?null:MasterNoteDiffSpike.Diff.Signature(add));
-                AppendComparisonCell(add is null?null:DisplayCell(add),send is null?null:DisplayCell(send),add is null?null:MasterNoteDiffSpike.Diff.Signature(add),send is null?null:MasterNoteDiffSpike.Diff.Signature(send));
+                var baseCell=b?.Values.GetValueOrDefault(id); var currentCell=m?.Values.GetValueOrDefault(id); var draftCell=d?.Values.GetValueOrDefault(id);
+                html.Append("<tr><th>").Append(HtmlText(col.DisplayLabel)).Append("</th><td>").Append(HtmlText(DisplayCell(baseCell))).Append("</td>");
+                AppendComparisonCell(baseCell is null?null:DisplayCell(baseCell),currentCell is null?null:DisplayCell(currentCell),baseCell is null?null:MasterNoteDiffSpike.Diff.Signature(baseCell),currentCell is null?null:MasterNoteDiffSpike.Diff.Signature(currentCell));
+                AppendComparisonCell(currentCell is null?null:DisplayCell(currentCell),draftCell is null?null:DisplayCell(draftCell),currentCell is null?null:MasterNoteDiffSpike.Diff.Signature(currentCell),draftCell is null?null:MasterNoteDiffSpike.Diff.Signature(draftCell));
                 html.Append("</tr>");
             }
             html.Append("</tbody></table></div></details>");
